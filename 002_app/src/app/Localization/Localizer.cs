@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace SydeVel.App.Localization;
+
+public sealed record LanguageInfo(string Code, string Name);

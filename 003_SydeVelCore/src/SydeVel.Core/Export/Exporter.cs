@@ -182,7 +182,7 @@ public static class ImageExporter
                 e.SetValue(ExifTag.DateTimeOriginal, t); e.SetValue(ExifTag.DateTimeDigitized, t); e.SetValue(ExifTag.DateTime, t);
             }
             if (meta.Description.Length > 0) e.SetValue(ExifTag.ImageDescription, meta.Description);
-            if (s.Metadata == MetadataMode.Full && meta.Latitude is { } lat && meta.Longitude is { } lon)
+            if (s.Metadata == MetadataMode.All && meta.Latitude is { } lat && meta.Longitude is { } lon)
             {
                 e.SetValue(ExifTag.GPSLatitudeRef, lat >= 0 ? "N" : "S"); e.SetValue(ExifTag.GPSLatitude, Dms(Math.Abs(lat)));
                 e.SetValue(ExifTag.GPSLongitudeRef, lon >= 0 ? "E" : "W"); e.SetValue(ExifTag.GPSLongitude, Dms(Math.Abs(lon)));

@@ -219,6 +219,28 @@ public sealed class GpuContext : IDisposable
         if (uavs is not null) Context.CSSetUnorderedAccessViews(0, (uint)uavs.Length, NullUavs);
     }
 
+    /// <summary>Immutable structured buffer of single floats (stride 4), SRV created by the caller.</summary>
+    public ID3D11Buffer CreateStructuredBuffer(float[] data) => CreateBufferOf(data, 1);
+
+    /// <summary>Immutable structured buffer of <paramref name="floatsPerElement"/>-float elements, with its SRV.</summary>
+    public (ID3D11Buffer Buffer, ID3D11ShaderResourceView Srv) CreateStructured(float[] data, int floatsPerElement)
+    {
+        var buf = CreateBufferOf(data, floatsPerElement);
+        var srv = Device.CreateShaderResourceView(buf, new ShaderResourceViewDescription
+        {
+            Format = DXFormat.Unknown, ViewDimension = ShaderResourceViewDimension.Buffer,
+            Buffer = new BufferShaderResourceView { FirstElement = 0, NumElements = (uint)(data.Length / floatsPerElement) },
+        });
+        return (buf, srv);
+    }
+
+    private unsafe ID3D11Buffer CreateBufferOf(float[] data, int floatsPerElement)
+    {
+        var desc = new BufferDescription((uint)(data.Length * 4), BindFlags.ShaderResource, ResourceUsage.Immutable,
+            CpuAccessFlags.None, ResourceOptionFlags.BufferStructured, (uint)(floatsPerElement * 4));
+        fixed (float* p = data) return Device.CreateBuffer(desc, new SubresourceData(p));
+    }
+
     /// <summary>Structured float4 buffer with SRV + UAV, used for GPU histograms and LUTs.</summary>
     public (ID3D11Buffer Buffer, ID3D11ShaderResourceView Srv, ID3D11UnorderedAccessView Uav) CreateRwFloat4(int count)
     {

@@ -80,7 +80,7 @@ public static class HdrMerge
         int k = Math.Max(1, Math.Max(w, h) / 1600);
         List<(int w, int h, float[] lum, float[] alpha)> small = frames.Select(f => MergeUtil.Downsample(f, k)).ToList();
         int lw = small[0].w, lh = small[0].h;
-        var (lo, hi) = MergeUtil.LogRange(small[refIdx].lum, small[refIdx].alpha);
+        var (lo, hi) = MergeUtil.LogRange(small[refIdx].lum, small[refIdx].alpha, 1.0);
 
         var log = new List<string>();
         var warped = new Half[n][];

@@ -62,9 +62,9 @@ public static class Panorama
             progress?.Report($"Finding features {i + 1}/{n}");
             int step = Math.Max(1, Math.Max(frames[i].Width, frames[i].Height) / 1600);
             var d = MergeUtil.Downsample(frames[i], step);
-            small[i] = (d.w, d.h, d.rgb, d.cov, step);
-            var (lo, hi) = MergeUtil.LogRange(d.rgb, d.cov, 1.0);
-            using var g8 = MergeUtil.ToGray8(d.rgb, d.cov, d.w, d.h, 1.0, lo, hi);
+            small[i] = (d.w, d.h, d.rgb, d.alpha, step);
+            var (lo, hi) = MergeUtil.LogRange(d.rgb, d.alpha, 1.0);
+            using var g8 = MergeUtil.ToGray8(d.rgb, d.alpha, d.w, d.h, 1.0, lo, hi);
             feats[i] = MergeUtil.Detect(g8, 5000);
         }
 
@@ -79,12 +79,12 @@ public static class Panorama
                 var (m1, m2) = MergeUtil.Match(feats[i], feats[j], 0.7);
                 var hr = MergeUtil.Homography(m1, m2, 3, 20);
                 if (hr == null) continue;
-                int inl = hr.Value.Inliers.Count(x => x);
+                int inl = hr.Value.inliers.Count(x => x);
                 if (inl < 8 + 0.30 * m1.Length) continue;
                 // full-resolution pixel coordinates at inliers only
                 var pr = new Pair { I = i, J = j };
                 int stepI = small[i].step, stepJ = small[j].step;
-                var idx = Enumerable.Range(0, m1.Length).Where(t => hr.Value.Inliers[t]).ToList();
+                var idx = Enumerable.Range(0, m1.Length).Where(t => hr.Value.inliers[t]).ToList();
                 int stride = Math.Max(1, idx.Count / 150);
                 for (int t = 0; t < idx.Count; t += stride)
                 {

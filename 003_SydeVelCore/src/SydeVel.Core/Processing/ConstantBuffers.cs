@@ -2,6 +2,28 @@ using System.Numerics;
 
 namespace SydeVel.Core.Processing;
 
+/// <summary>HLSL int4.</summary>
+public struct I4(int x, int y, int z, int w)
+{
+    public int X = x, Y = y, Z = z, W = w;
+}
+
+/// <summary>HLSL uint4.</summary>
+public struct U4(uint x, uint y, uint z, uint w)
+{
+    public uint X = x, Y = y, Z = z, W = w;
+}
+
+public struct PrepareCB
+{
+    public I4 Size;
+    public I4 Offset;
+    public U4 Pattern;
+    public Vector4 Black;
+    public Vector4 InvRange;
+    public Vector4 WbMul;
+}
+
 public struct ColorCB
 {
     public I4 Size;
@@ -49,6 +71,14 @@ public unsafe struct DevelopCB
     public Vector4 Luts;
     public Vector4 Hdr;
     public Vector4 Misc;
+
+    public void SetHsl(int band, float hue, float sat, float lum)
+    {
+        Hsl[band * 4] = hue;
+        Hsl[band * 4 + 1] = sat;
+        Hsl[band * 4 + 2] = lum;
+        Hsl[band * 4 + 3] = 0;
+    }
 }
 
 public struct LocalCB
@@ -67,4 +97,36 @@ public struct OutputCB
     public Vector4 Out2;
     public Vector4 Trc;
     public Vector4 Background;
+}
+
+public struct WarpCB
+{
+    public I4 OutSize;
+    public Vector4 OutToT0;
+    public Vector4 OutToT1;
+    public Vector4 H0;
+    public Vector4 H1;
+    public Vector4 H2;
+    public Vector4 Lens0;
+    public Vector4 Lens1;
+    public Vector4 TcaR;
+    public Vector4 TcaB;
+    public Vector4 Vig;
+    public Vector4 OToS0;
+    public Vector4 OToS1;
+    public Vector4 SrcMap;
+    public Vector4 Misc;
+    public Vector4 Misc2;
+}
+
+public struct RetouchCB
+{
+    public I4 Size;
+    public Vector4 Map;
+}
+
+public struct ResizeCB
+{
+    public I4 RSize;
+    public Vector4 RScale;
 }

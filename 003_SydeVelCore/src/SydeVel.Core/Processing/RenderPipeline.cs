@@ -260,7 +260,7 @@ public sealed class RenderPipeline : IDisposable
             var nw = (levelW + 1) / 2;
             var nh = (levelH + 1) / 2;
             GpuTexture next = null!;
-            next = _gpu.CreateTexture(nw, nh, Format.R32G32B32A32_Float, load: true, store: true);
+            next = _gpu.CreateTexture(nw, nh, Format.R32G32B32A32_Float, uav: true, srv: true);
             _gpu.SetConstants(0, new PrepareCB { Size = new I4(nw, nh, levelW, levelH) });
             _gpu.Dispatch(_gpu.Shader("Prepare.hlsl", "CSDownsample2x"), nw, nh,
                 [null, null, null, cur.Srv], [null, next.Uav]);
@@ -1287,8 +1287,8 @@ public sealed class RenderPipeline : IDisposable
 
 
     /// <summary>The exact optical/display geometry used by the editor render pipeline.</summary>
-    public GeometryModel CreateGeometry(RawImage raw, EditSettings s, bool applyCrop = true) =>
-        GeometryModel.Create(raw, s, LensDb, applyCrop, true, !DisableAutoFill);
+    public GeometryModel CreateGeometry(RawImage raw, EditSettings s, bool applyCrop = true, bool includeUserStraighten = true) =>
+        GeometryModel.Create(raw, s, LensDb, applyCrop, includeUserStraighten, !DisableAutoFill);
 
     /// <summary>When true, geometry is created without automatic fill.</summary>
     public bool DisableAutoFill { get; set; }

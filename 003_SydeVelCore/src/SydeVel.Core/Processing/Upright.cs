@@ -273,7 +273,7 @@ public static class Upright
         bg.Angle = 0; bg.PerspectiveVertical = 0; bg.PerspectiveHorizontal = 0;
         bg.Aspect = 0; bg.Scale = 100;
         GeometryModel baselineModel = pipeline.CreateGeometry(raw, baseline, includeUserStraighten: false);
-        var render = pipeline.RenderAnalysis(raw, baseline, linear: true, longEdge: 1400);
+        var render = pipeline.RenderAnalysis(raw, baseline, fullFrame: true, maxSide: 1400);
         int w = render.Item1, h = render.Item2;
         float[] px = render.Item3;
         double sx = (double)baselineModel.Width / w, sy = (double)baselineModel.Height / h;

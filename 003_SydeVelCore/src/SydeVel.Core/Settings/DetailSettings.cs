@@ -1,6 +1,6 @@
 namespace SydeVel.Core.Settings;
 
-public enum NoiseReductionMethod { Wavelet, Bilateral, NonLocalMeans }
+public enum NoiseReductionMethod { Wavelet, Bilateral, NonLocalMeans, Off }
 
 public sealed class DetailSettings
 {

@@ -21,4 +21,5 @@ public enum SettingsSection
     Retouch = 1 << 13,
     NoiseReduction = 1 << 14,
     Defaults = Raw | WhiteBalance | Film | Lut,
+    AllButGeometry = Raw | WhiteBalance | Tone | Color | Levels | Curves | Detail | Lens | Effects | Film | Lut | Retouch | NoiseReduction,
 }

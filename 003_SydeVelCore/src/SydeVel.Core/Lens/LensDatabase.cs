@@ -221,7 +221,14 @@ public sealed class LensDatabase
                 lens.MaxFocal = maxFocal;
                 lens.MaxAperture = rangeAp;
 
-                if (lens.Calibrations.Count > 0)
+                // lensfun version 1 repeats a lens once per calibration crop factor: one profile, several sets.
+                var same = lens.Calibrations.Count > 0 ? db.Lenses.Find(x => x.Id == lens.Id) : null;
+                if (same != null)
+                {
+                    same.Calibrations.AddRange(lens.Calibrations);
+                    same.Mounts.AddRange(lens.Mounts.Except(same.Mounts));
+                }
+                else if (lens.Calibrations.Count > 0)
                 {
                     db.Lenses.Add(lens);
                 }

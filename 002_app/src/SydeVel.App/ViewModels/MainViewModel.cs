@@ -10,7 +10,6 @@ using SydeVel.Core.Gpu;
 using SydeVel.App.Localization;
 using SydeVel.App.Services;
 using SydeVel.Core.Lens;
-using SydeVel.Core.Lut;
 using SydeVel.Core.Merge;
 using SydeVel.Core.Processing;
 using SydeVel.Core.Raw;
@@ -78,9 +77,13 @@ public sealed partial class MainViewModel : ObservableObject
     public event Action? RenderRequested;
 
     public event Action<string>? ZoomCommand;
+
+    /// <summary>Asks the preview to zoom: "fit" or a factor ("1" = 100 %).</summary>
+    public void RequestZoom(string zoom) => ZoomCommand?.Invoke(zoom);
+
     public IReadOnlyList<LanguageInfo> Languages { get; }
     public System.Array WhiteBalanceModes { get; } = Enum.GetValues<WhiteBalanceMode>();
-    public DemosaicMethod[] DemosaicMethods { get; } = [DemosaicMethod.Bilinear, DemosaicMethod.Vng];
+    public DemosaicMethod[] DemosaicMethods { get; } = [DemosaicMethod.Bilinear, DemosaicMethod.Rcd];
     public System.Array HighlightModes { get; } = Enum.GetValues<HighlightMode>();
     public System.Array NoiseMethods { get; } = Enum.GetValues<NoiseReductionMethod>();
 
@@ -172,7 +175,7 @@ public sealed partial class MainViewModel : ObservableObject
     public void RebindAll()
     {
         if (SelectedSpotIndex >= Settings.Retouch.Spots.Count) SelectedSpotIndex = -1;
-        Rebind("Settings", nameof(CurrentLevels), nameof(CurrentCurve), nameof(SelectedFilm), nameof(SpotInfo));
+        Rebind("Settings", nameof(CurrentLevels), nameof(CurrentCurve), nameof(SelectedFilm), nameof(SpotInfo), nameof(LutName));
     }
 
     // ==================== property change hooks ====================
@@ -820,7 +823,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void AutoWhiteBalance()
     {
-        Modify(Loc.T("History.AutoWb"), x => x.WhiteBalance.Mode = WhiteBalanceMode.Embedded);
+        Modify(Loc.T("History.AutoWb"), x => x.WhiteBalance.Mode = WhiteBalanceMode.Auto);
         UpdateWhiteBalanceDisplay();
     }
 

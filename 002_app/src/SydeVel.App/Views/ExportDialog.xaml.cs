@@ -30,7 +30,7 @@ public partial class ExportDialog : Window
         {
             var s = Loc.T("Enum.ExportFormat." + f);
             bool ok = ImageExporter.IsFormatAvailable(f) || f is ExportFormat.Jpeg or ExportFormat.Png
-                or ExportFormat.TiffCompressed or ExportFormat.TiffUncompressed;
+                or ExportFormat.Tiff;
             return s + (ok ? "" : " " + Loc.T("Export.Unavailable"));
         }).ToList();
         SpaceCombo.ItemsSource = Spaces.Select(s => ColorMath.Get(s).Name).ToList();
@@ -53,7 +53,7 @@ public partial class ExportDialog : Window
         DepthCombo.SelectedIndex = s.BitDepth == 16 ? 1 : 0;
         SpaceCombo.SelectedIndex = Array.IndexOf(Spaces, s.ColorSpace);
         ResizeCombo.SelectedIndex = Array.IndexOf(Resizes, s.Resize);
-        ResizeValueBox.Text = s.Resize == ExportResizeMode.Panorama ? s.ResizeWidth.ToString()
+        ResizeValueBox.Text = s.Resize == ExportResizeMode.Fit ? s.ResizeWidth.ToString()
                               : s.Resize == ExportResizeMode.Megapixels
                                   ? s.ResizeMegapixels.ToString(System.Globalization.CultureInfo.InvariantCulture)
                                   : s.ResizeValue.ToString();
@@ -81,7 +81,7 @@ public partial class ExportDialog : Window
         Resize = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)],
         ResizeValue = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Megapixels
             ? 0 : (int.TryParse(ResizeValueBox.Text, out int apr) ? apr : 2048),
-        ResizeWidth = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Panorama
+        ResizeWidth = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Fit
             ? (int.TryParse(ResizeValueBox.Text, out int rw) ? rw : 1080) : 0,
         ResizeHeight = int.TryParse(ResizeHeightBox.Text, out int rh) ? rh : 1350,
         ResizeMegapixels = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Megapixels
@@ -103,15 +103,15 @@ public partial class ExportDialog : Window
     {
         if (_loading) return;
         var fmt = Formats[Math.Max(0, FormatCombo.SelectedIndex)];
-        DepthCombo.IsEnabled = fmt is ExportFormat.TiffCompressed or ExportFormat.TiffUncompressed;
-        QualitySlider.IsEnabled = !(fmt is ExportFormat.TiffCompressed or ExportFormat.TiffUncompressed)
+        DepthCombo.IsEnabled = fmt is ExportFormat.Tiff;
+        QualitySlider.IsEnabled = !(fmt is ExportFormat.Tiff)
                                   && (fmt is not (ExportFormat.Heic or ExportFormat.Avif) || ImageExporter.HeicQualityAdjustable);
-        HeadroomSlider.IsEnabled = fmt is ExportFormat.Png or ExportFormat.Heic;
+        HeadroomSlider.IsEnabled = fmt is ExportFormat.JpegUltraHdr or ExportFormat.HeicGainMap;
         HdrHint.Opacity = HeadroomSlider.IsEnabled ? 1.0 : 0.5;
         var rm = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)];
-        ResizeValueBox.IsEnabled = rm != ExportResizeMode.Original;
+        ResizeValueBox.IsEnabled = rm != ExportResizeMode.None;
         ResizeHeightBox.Visibility = ResizeX.Visibility =
-            rm == ExportResizeMode.Panorama ? Visibility.Visible : Visibility.Collapsed;
+            rm == ExportResizeMode.Fit ? Visibility.Visible : Visibility.Collapsed;
     }
 
     void Preset_SelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -125,10 +125,10 @@ public partial class ExportDialog : Window
     {
         if (_loading) return;
         var rm = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)];
-        if (rm == ExportResizeMode.Panorama) { ResizeValueBox.Text = "1080"; ResizeHeightBox.Text = "1350"; }
+        if (rm == ExportResizeMode.Fit) { ResizeValueBox.Text = "1080"; ResizeHeightBox.Text = "1350"; }
         else if (rm == ExportResizeMode.Megapixels) ResizeValueBox.Text = "12";
-        else if (rm == ExportResizeMode.Px25Percent) ResizeValueBox.Text = "50";
-        else if (rm != ExportResizeMode.Original && !int.TryParse(ResizeValueBox.Text, out _)) ResizeValueBox.Text = "2048";
+        else if (rm == ExportResizeMode.Percent) ResizeValueBox.Text = "50";
+        else if (rm != ExportResizeMode.None && !int.TryParse(ResizeValueBox.Text, out _)) ResizeValueBox.Text = "2048";
         UpdateEnabled();
     }
 
@@ -158,8 +158,8 @@ public partial class ExportDialog : Window
     void Ok_Click(object s, RoutedEventArgs e)
     {
         Result = Read();
-        if (Result.Format is ExportFormat.Heic or ExportFormat.Avif or ExportFormat.Raw or ExportFormat.Dng
-            or ExportFormat.Webp && !ImageExporter.IsFormatAvailable(Result.Format))
+        if (Result.Format is ExportFormat.Heic or ExportFormat.Avif or ExportFormat.HeicGainMap or ExportFormat.Jxl
+            or ExportFormat.WebP && !ImageExporter.IsFormatAvailable(Result.Format))
         {
             MessageBox.Show(this, Loc.T("Export.FormatUnavailable"), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
             return;

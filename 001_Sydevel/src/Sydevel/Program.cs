@@ -110,8 +110,8 @@ internal class Program
                 var s = Settings(args, args[1]);
                 using var gpu = new GpuContext();
                 using var pipeline = new RenderPipeline(gpu);
-                var (_, _, cw, ch) = pipeline.CreateGeometry(raw, s, fullGeometry: true).CropPixels;
-                var szOpt = new ExportSettings { Format = ExportFormat.Jpeg, Resize = Arg(args, "--long") != null ? ResizeMode.LongEdge : ResizeMode.Original, ResizeValue = int.Parse(Arg(args, "--long") ?? "2048") };
+                var (_, _, cw, ch) = pipeline.CreateGeometry(raw, s, applyCrop: true).CropPixels;
+                var szOpt = new ExportSettings { Format = ExportFormat.Jpeg, Resize = Arg(args, "--long") != null ? ResizeMode.LongEdge : ResizeMode.None, ResizeValue = int.Parse(Arg(args, "--long") ?? "2048") };
                 var (ow, oh) = szOpt.ComputeSize((int)cw, (int)ch);
                 var img = pipeline.RenderExport(raw, s, new ExportRenderOptions { ColorSpace = szOpt.ColorSpace, Width = ow, Height = oh, EightBit = true });
                 int W = img.Width, H = img.Height;
@@ -403,7 +403,7 @@ internal class Program
                 fixedSettings.Retouch.Spots = spots;
                 var before = pipeline.RenderExport(raw, s, new ExportRenderOptions { EightBit = true });
                 var after = pipeline.RenderExport(raw, fixedSettings, new ExportRenderOptions { EightBit = true });
-                var g = pipeline.CreateGeometry(raw, s, fullGeometry: true);
+                var g = pipeline.CreateGeometry(raw, s, applyCrop: true);
                 int show = Math.Min(spots.Count, 8); // panel rows; the count line above reports all of them
                 int crop = 160, panelW = crop * 2 + 4, panelH = (crop + 2) * Math.Max(show, 1);
                 var rgba = new byte[panelW * panelH * 4];
@@ -444,7 +444,7 @@ internal class Program
                 using var pipeline = new RenderPipeline(gpu);
                 static void Out(RenderPipeline pipeline, RawImage raw, EditSettings st, string file)
                 {
-                    var (_, _, w, h) = pipeline.CreateGeometry(raw, st, fullGeometry: true).CropPixels;
+                    var (_, _, w, h) = pipeline.CreateGeometry(raw, st, applyCrop: true).CropPixels;
                     const int want = 1200;
                     double f = want / Math.Max(w, h);
                     ImageExporter.Write(pipeline.RenderExport(raw, st, new ExportRenderOptions {
@@ -473,7 +473,7 @@ internal class Program
                 var s = Settings(args, args[1]);
                 using var gpu = new GpuContext();
                 using var pipeline = new RenderPipeline(gpu);
-                var geom = pipeline.CreateGeometry(raw2, s, fullGeometry: true);
+                var geom = pipeline.CreateGeometry(raw2, s, applyCrop: true);
                 int ow2 = 1600, oh2 = (int)(1600.0 * geom.Height / geom.Width);
                 var fit = new PreviewView { X = 0, Y = 0, Width = geom.Width, Height = geom.Height, OutputWidth = ow2, OutputHeight = oh2 };
                 var crop = new PreviewView { X = geom.Width / 2.0 - 800, Y = geom.Height / 2.0 - 450, Width = 1600, Height = 900, OutputWidth = 1600, OutputHeight = 900 };
@@ -501,10 +501,10 @@ internal class Program
                     }
                 }
                 EditSettings A() { var t = s.Clone(); t.Tone.Exposure = k++ % 5 * 0.1; return t; }
-                EditSettings B() { var t = s.Clone(); t.WhiteBalance.Mode = WhiteBalanceMode.Temperature; t.WhiteBalance.Temperature = 4000 + k++ % 5 * 300; return t; }
+                EditSettings B() { var t = s.Clone(); t.WhiteBalance.Mode = WhiteBalanceMode.Custom; t.WhiteBalance.Temperature = 4000 + k++ % 5 * 300; return t; }
                 EditSettings C() { var t = s.Clone(); t.Tone.Exposure = k++ % 5 * 0.1; return t; }
-                EditSettings D() { var t = s.Clone(); t.WhiteBalance.Mode = WhiteBalanceMode.Temperature; t.WhiteBalance.Temperature = 4000 + k++ % 5 * 300; return t; }
-                EditSettings E() { var t = s.Clone(); t.Detail.NoiseMethod = NoiseReductionMethod.Nlm; t.Detail.LumaStrength = 20 + k++ % 5 * 5; return t; }
+                EditSettings D() { var t = s.Clone(); t.WhiteBalance.Mode = WhiteBalanceMode.Custom; t.WhiteBalance.Temperature = 4000 + k++ % 5 * 300; return t; }
+                EditSettings E() { var t = s.Clone(); t.Detail.NoiseMethod = NoiseReductionMethod.NonLocalMeans; t.Detail.LumaStrength = 20 + k++ % 5 * 5; return t; }
                 Time("fit: tone change (cached source)", A, fit);
                 Time("fit: WB change (source recompute, L1)", B, fit);
                 Time("1:1: tone change", C, crop);
@@ -590,7 +590,7 @@ internal class Program
                     bool heic = hdr && args[2].EndsWith(".heic", StringComparison.OrdinalIgnoreCase);
                     var ex = new ExportSettings
                     {
-                        Format = heic ? ExportFormat.HeicHdr : hdr ? ExportFormat.UltraHdr : Path.GetExtension(args[2]).ToLowerInvariant() switch
+                        Format = heic ? ExportFormat.HeicGainMap : hdr ? ExportFormat.JpegUltraHdr : Path.GetExtension(args[2]).ToLowerInvariant() switch
                         {
                             ".tif" or ".tiff" => ExportFormat.Tiff,
                             ".png" => ExportFormat.Png,
@@ -602,7 +602,7 @@ internal class Program
                         },
                         BitDepth = Has(args, "--16") ? 16 : 8,
                         ColorSpace = Cs(Arg(args, "--cs")),
-                        Resize = Arg(args, "--long") != null ? ResizeMode.LongEdge : ResizeMode.Original,
+                        Resize = Arg(args, "--long") != null ? ResizeMode.LongEdge : ResizeMode.None,
                         ResizeValue = int.Parse(Arg(args, "--long") ?? "2048"),
                         HdrHeadroom = 2.0,
                     };
@@ -610,14 +610,14 @@ internal class Program
                     Console.WriteLine("GPU: " + gpu.AdapterName);
                     using var pipeline = new RenderPipeline(gpu);
                     sw.Restart();
-                    var geom = pipeline.CreateGeometry(raw, s, fullGeometry: true);
+                    var geom = pipeline.CreateGeometry(raw, s, applyCrop: true);
                     Console.WriteLine($"lens: {geom.Lens?.DisplayName ?? "-"}  fill {geom.FillScale:0.000}");
                     var (_, _, cw, ch) = geom.CropPixels;
                     var (ow, oh) = ex.ComputeSize((int)cw, (int)ch);
-                    var img = pipeline.RenderExport(raw, s, new ExportRenderOptions { ColorSpace = ex.ColorSpace, Width = ow, Height = oh, HdrHeadroom = hdr ? ex.HdrHeadroom : 0, EightBit = ex.BitDepth == 8 && ex.Format is ExportFormat.Jpeg or ExportFormat.UltraHdr or ExportFormat.HeicHdr or ExportFormat.WebP or ExportFormat.Heic });
+                    var img = pipeline.RenderExport(raw, s, new ExportRenderOptions { ColorSpace = ex.ColorSpace, Width = ow, Height = oh, HdrHeadroom = hdr ? ex.HdrHeadroom : 0, EightBit = ex.BitDepth == 8 && ex.Format is ExportFormat.Jpeg or ExportFormat.JpegUltraHdr or ExportFormat.HeicGainMap or ExportFormat.WebP or ExportFormat.Heic });
                     Console.WriteLine($"render (incl. shader compile on first run): {sw.ElapsedMilliseconds} ms -> {img.Width}x{img.Height}");
                     sw.Restart();
-                    img = pipeline.RenderExport(raw, s, new ExportRenderOptions { ColorSpace = ex.ColorSpace, Width = ow, Height = oh, HdrHeadroom = hdr ? ex.HdrHeadroom : 0, EightBit = ex.BitDepth == 8 && ex.Format is ExportFormat.Jpeg or ExportFormat.UltraHdr or ExportFormat.HeicHdr or ExportFormat.WebP or ExportFormat.Heic });
+                    img = pipeline.RenderExport(raw, s, new ExportRenderOptions { ColorSpace = ex.ColorSpace, Width = ow, Height = oh, HdrHeadroom = hdr ? ex.HdrHeadroom : 0, EightBit = ex.BitDepth == 8 && ex.Format is ExportFormat.Jpeg or ExportFormat.JpegUltraHdr or ExportFormat.HeicGainMap or ExportFormat.WebP or ExportFormat.Heic });
                     Console.WriteLine($"render (warm): {sw.ElapsedMilliseconds} ms");
                     sw.Restart();
                     ImageExporter.Write(img, raw.Metadata, ex, args[2]);
@@ -639,7 +639,7 @@ internal class Program
                 if (limit != null) files = files.Take(int.Parse(limit)).ToList();
                 string? presetName = Arg(args, "--preset");
                 var export = (presetName != null ? ExportSettings.BuiltInPresets.FirstOrDefault(p => p.Name.Contains(presetName, StringComparison.OrdinalIgnoreCase))?.Clone() : null) ?? new ExportSettings();
-                if (Has(args, "--hdr")) export.Format = ExportFormat.UltraHdr;
+                if (Has(args, "--hdr")) export.Format = ExportFormat.JpegUltraHdr;
                 export.OutputFolder = outDir;
                 var jobs = files.Select(f => new BatchJob(f, Settings(args, f))).ToList();
                 Console.WriteLine($"Batch: {jobs.Count} files -> {outDir ?? "(Export folder next to source)"} [{export.Name}]");
@@ -688,9 +688,9 @@ internal class Program
     {
         "p3" => OutputColorSpace.DisplayP3,
         "adobe" => OutputColorSpace.AdobeRgb,
-        "prophoto" => OutputColorSpace.ProPhoto,
+        "prophoto" => OutputColorSpace.ProPhotoRgb,
         "rec2020" => OutputColorSpace.Rec2020,
-        _ => OutputColorSpace.Srgb,
+        _ => OutputColorSpace.SRgb,
     };
 
     private static string? Arg(string[] args, string name)
@@ -708,7 +708,7 @@ internal class Program
         if (Arg(args, "--film") is string film) s.Film.PresetId = film;
         if (Arg(args, "--nr") is string nr)
         {
-            s.Detail.NoiseMethod = nr switch { "nlm" => NoiseReductionMethod.Nlm, "bilateral" => NoiseReductionMethod.Bilateral, "off" => NoiseReductionMethod.Off, _ => NoiseReductionMethod.Wavelet };
+            s.Detail.NoiseMethod = nr switch { "nlm" => NoiseReductionMethod.NonLocalMeans, "bilateral" => NoiseReductionMethod.Bilateral, "off" => NoiseReductionMethod.Off, _ => NoiseReductionMethod.Wavelet };
             s.Detail.LumaStrength = 40;
         }
         if (Arg(args, "--demosaic") is string demo) s.Raw.Demosaic = demo == "bilinear" ? DemosaicMethod.Bilinear : DemosaicMethod.Rcd;

@@ -53,7 +53,7 @@ public static class ImageExporter
 
     public static string Write(RenderedImage img, RawMetadata meta, ExportSettings s, string path)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // Encode into a sibling temp file and move it into place only when finished, so an
         // interrupted/failed write never leaves a truncated image at the destination path.
         var tmp = path + ".tmp";
@@ -127,6 +127,8 @@ public static class ImageExporter
         var margin = size * 0.8;
         Gravity g = s.WatermarkPosition switch { WatermarkPosition.TopLeft => Gravity.Northwest, WatermarkPosition.TopRight => Gravity.Northeast, WatermarkPosition.BottomLeft => Gravity.Southwest, WatermarkPosition.Center => Gravity.Center, _ => Gravity.Southeast };
         var op = (byte)Math.Clamp(s.WatermarkOpacity / 100.0 * 255, 0, 255);
+        // ImageMagick has no default font outside Windows: take a sans font that fontconfig lists.
+        if (!OperatingSystem.IsWindows()) image.Settings.Font = MagickNET.FontNames.FirstOrDefault(f => f.Contains("Sans")) ?? MagickNET.FontNames.FirstOrDefault();
         var drawables = new ImageMagick.Drawing.Drawables()
             .FontPointSize(size).Gravity(g)
             .FillColor(MagickColor.FromRgba(255, 255, 255, op)).StrokeColor(MagickColor.FromRgba(0, 0, 0, (byte)(op / 3))).StrokeWidth(Math.Max(1, size / 30))

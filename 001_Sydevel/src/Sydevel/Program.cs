@@ -630,7 +630,7 @@ internal class Program
                 var files = new List<string>();
                 for (int i = 1; i < args.Length; i++)
                 {
-                    if (args[i].StartsWith("--")) { i++; continue; }
+                    if (args[i].StartsWith("--")) { if (args[i] is not ("--hdr" or "--log" or "--wic")) i++; continue; }
                     if (Directory.Exists(args[i]))
                         files.AddRange(Directory.EnumerateFiles(args[i]).Where(RawDecoder.IsRawFile).OrderBy(f => f));
                     else if (File.Exists(args[i])) files.Add(args[i]);

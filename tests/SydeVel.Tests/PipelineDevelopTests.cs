@@ -1,25 +1,14 @@
 // Tests of the develop half of the render pipeline (Denoise, Retouch, Local, Develop and Output shaders) through
 // RenderPipeline.RenderExport / RenderPreview on synthetic DNGs.
-using SydeVel.Core.Gpu;
 using SydeVel.Core.Processing;
 using SydeVel.Core.Raw;
 using SydeVel.Core.Settings;
-using Xunit;
 
 namespace SydeVel.Tests;
 
-public sealed class PipelineDevelopTests : IDisposable
+public sealed class PipelineDevelopTests : PipelineTest<PipelineDevelopTests>
 {
     private const int W = 256, H = 192;
-    private static readonly Lazy<GpuContext> Gpu = new(() => new GpuContext());
-    private readonly string _dir = Directory.CreateTempSubdirectory("pipelinedevelop").FullName;
-    private readonly RenderPipeline _pipe = new(Gpu.Value);
-
-    public void Dispose()
-    {
-        _pipe.Dispose();
-        Directory.Delete(_dir, true);
-    }
 
     // A camera-neutral grey of level v (AsShotNeutral 0.5, 1, 0.6).
     private static (double, double, double) Grey(double v) => (0.5 * v, v, 0.6 * v);
@@ -36,7 +25,7 @@ public sealed class PipelineDevelopTests : IDisposable
     };
 
     private RawImage Dng(string name, Func<int, int, (double, double, double)> scene, DngOptions? o = null) =>
-        RawDecoder.Decode(SyntheticDng.Write(Path.Combine(_dir, name + ".dng"), W, H, scene, o ?? new DngOptions { Preview = false }));
+        Dng(name, W, H, scene, o);
 
     private static EditSettings Plain() => new() { Detail = { SharpenAmount = 0, ChromaStrength = 0 } };
 

@@ -1,31 +1,15 @@
 // Tests of the linear half of the render pipeline (Prepare, Demosaic, Color and Warp shaders) through RenderPipeline
 // on synthetic DNGs.
 using SydeVel.Core.Color;
-using SydeVel.Core.Gpu;
 using SydeVel.Core.Lens;
 using SydeVel.Core.Processing;
 using SydeVel.Core.Raw;
 using SydeVel.Core.Settings;
-using Xunit;
 
 namespace SydeVel.Tests;
 
-public sealed class PipelineLinearTests : IDisposable
+public sealed class PipelineLinearTests : PipelineTest<PipelineLinearTests>
 {
-    private static readonly Lazy<GpuContext> Gpu = new(() => new GpuContext());
-    private readonly string _dir = Directory.CreateTempSubdirectory("pipelinelinear").FullName;
-    private readonly RenderPipeline _pipe = new(Gpu.Value);
-
-    public void Dispose()
-    {
-        _pipe.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    private RawImage Dng(string name, int w, int h, Func<int, int, (double, double, double)> scene) =>
-        RawDecoder.Decode(SyntheticDng.Write(Path.Combine(_dir, name + ".dng"), w, h, scene,
-            new DngOptions { Preview = false }));
-
     [Fact]
     public void SensorRgb_IsBlackSubtractedAndWhiteBalanced_AtHalfSize()
     {

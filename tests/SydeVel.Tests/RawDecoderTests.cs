@@ -1,7 +1,6 @@
 // Tests of RawDecoder (Decode, ReadMetadata, ExtractPreview) on synthetic DNGs read through LibRaw.
 using ImageMagick;
 using SydeVel.Core.Raw;
-using Xunit;
 
 namespace SydeVel.Tests;
 

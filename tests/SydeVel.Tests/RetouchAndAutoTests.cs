@@ -1,28 +1,13 @@
 // Tests of the spot-retouch tools (dust detection, source picking) and the auto tools (Upright, AutoAdjust) through
 // the real render pipeline on synthetic DNGs.
-using SydeVel.Core.Gpu;
 using SydeVel.Core.Processing;
 using SydeVel.Core.Raw;
 using SydeVel.Core.Settings;
-using Xunit;
 
 namespace SydeVel.Tests;
 
-public sealed class RetouchAndAutoTests : IDisposable
+public sealed class RetouchAndAutoTests : PipelineTest<RetouchAndAutoTests>
 {
-    private static readonly Lazy<GpuContext> Gpu = new(() => new GpuContext());
-    private readonly string _dir = Directory.CreateTempSubdirectory("retouchauto").FullName;
-    private readonly RenderPipeline _pipe = new(Gpu.Value);
-
-    public void Dispose()
-    {
-        _pipe.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    private RawImage Dng(string name, int w, int h, Func<int, int, (double, double, double)> scene) =>
-        RawDecoder.Decode(SyntheticDng.Write(Path.Combine(_dir, name + ".dng"), w, h, scene, new DngOptions { Preview = false }));
-
     // A camera-neutral grey (AsShotNeutral 0.5, 1, 0.6) with ±1 % pixel noise.
     private static (double, double, double) Grey(int x, int y, double v)
     {

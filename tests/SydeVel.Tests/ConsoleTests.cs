@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using ImageMagick;
 
 namespace SydeVel.Tests;
@@ -71,6 +72,10 @@ public class ConsoleTests(ConsoleRaws raws) : IClassFixture<ConsoleRaws>
     {
         var text = Ok("license");
         Assert.Contains("GNU GPL", text);
+        var paths = Regex.Matches(text, "^(?:Licence|Third-party notices): (.+?)\\r?$", RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(2, paths.Length);
+        Assert.All(paths, p => Assert.True(File.Exists(p), p));
+        Assert.Equal(["GNU GENERAL PUBLIC LICENSE", "Version 3, 29 June 2007"], File.ReadLines(paths[0]).Take(2).Select(l => l.Trim()));
         var (code, usage) = Run();
         Assert.Equal(1, code);
         Assert.Contains("Usage:", usage);

@@ -252,6 +252,7 @@ public sealed class PreviewControl : FrameworkElement
                     }, TaskScheduler.FromCurrentSynchronizationContext());
             }
         }
+        RequestRender();   // the view model asked before this control went back to fit
         UpdateZoomText();
         InvalidateVisual();
     }

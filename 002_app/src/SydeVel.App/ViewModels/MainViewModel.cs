@@ -183,6 +183,7 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnCurrentChanging(PhotoItem? value)
     {
         if (Current is not null) Current.IsActive = false;
+        if (Current is not null) Current.PropertyChanged -= OnCurrentItemChanged;
         if (value is not null) value.IsActive = true;
         CommitPending();
         if (Current is not null && _thumbTimer.IsEnabled)
@@ -204,6 +205,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (value.History.Items.Count == 0) value.History.Push(Loc.T("History.Open"), value.Settings);
             foreach (var e in value.History.Items) HistoryItems.Add(e);
             HistoryIndex = value.History.Index;
+            value.PropertyChanged += OnCurrentItemChanged;
             Thumbs.Enqueue(value);
             // Prefetch the neighbours once the current photo is decoded
             var index = Photos.IndexOf(value);
@@ -216,7 +218,17 @@ public sealed partial class MainViewModel : ObservableObject
         }
         RebindAll();
         OnPropertyChanged(nameof(CurrentInfo));
+        UndoCommand.NotifyCanExecuteChanged();
+        RedoCommand.NotifyCanExecuteChanged();
         RenderRequested?.Invoke();
+    }
+
+    /// <summary>The current photo's metadata arrives after it is shown (ThumbnailService): the info and lens lines follow.</summary>
+    private void OnCurrentItemChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(PhotoItem.Metadata)) return;
+        OnPropertyChanged(nameof(CurrentInfo));
+        UpdateLensInfo();
     }
 
     partial void OnBeforeAfterChanged(bool value) => RenderRequested?.Invoke();
@@ -232,7 +244,6 @@ public sealed partial class MainViewModel : ObservableObject
         if (value)
         {
             WbPicker = false;
-            StraightenTool = false;
             SpotTool = false;
         }
         RenderRequested?.Invoke();
@@ -531,6 +542,7 @@ public sealed partial class MainViewModel : ObservableObject
         SaveSidecar(Current);
         SyncHistoryList(Current);
         RebindAll();
+        UpdateLensInfo();
         RenderRequested?.Invoke();
         PropagateEdits(Loc.T("Menu.Undo"));
     }
@@ -546,6 +558,7 @@ public sealed partial class MainViewModel : ObservableObject
         SaveSidecar(Current);
         SyncHistoryList(Current);
         RebindAll();
+        UpdateLensInfo();
         RenderRequested?.Invoke();
         PropagateEdits(Loc.T("Menu.Redo"));
     }
@@ -560,7 +573,10 @@ public sealed partial class MainViewModel : ObservableObject
         Current.Settings = s;
         SaveSidecar(Current);
         HistoryIndex = index;
+        UndoCommand.NotifyCanExecuteChanged();
+        RedoCommand.NotifyCanExecuteChanged();
         RebindAll();
+        UpdateLensInfo();
         RenderRequested?.Invoke();
         PropagateEdits(Loc.T("Panel.History"));
     }

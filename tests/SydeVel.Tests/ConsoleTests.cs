@@ -41,16 +41,22 @@ public class ConsoleTests(ConsoleRaws raws) : IClassFixture<ConsoleRaws>
     private string D(string name) => Path.Combine(raws.Dir, name);
 
     /// <summary>Runs the built <c>sydevel</c> as a user would: exit code and what it printed.</summary>
-    private (int Code, string Out) Run(params string[] args)
+    private (int Code, string Out) Run(params string[] args) => Run([], args);
+
+    /// <summary>The same with the environment variables <paramref name="env"/>; a run still going after five minutes
+    /// is killed.</summary>
+    private (int Code, string Out) Run((string Name, string Value)[] env, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = raws.Dir };
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "sydevel.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (name, value) in env) psi.Environment[name] = value;
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(TimeSpan.FromMinutes(5))) p.Kill(true);
         p.WaitForExit();
-        return (p.ExitCode, output + err.Result);
+        return (p.ExitCode, output.Result + err.Result);
     }
 
     /// <summary>Runs a command that must succeed; its output is the failure message otherwise.</summary>
@@ -127,6 +133,11 @@ public class ConsoleTests(ConsoleRaws raws) : IClassFixture<ConsoleRaws>
         Assert.Contains("error: broken.dng", text);
         Assert.Contains("Finished: 1 ok, 1 failed", text);
         Assert.Equal(MagickFormat.Png, Info(D("batch-out/a.png")).Item1);
+
+        // Without a usable GPU the batch stops with the device's error instead of waiting for ever.
+        (code, text) = Run([("VK_ICD_FILENAMES", "/nonexistent.json")], "batch", dir, "--out", D("batch-nogpu"));
+        Assert.NotEqual(0, code);
+        Assert.Contains("ErrorIncompatibleDriver", text);
     }
 
     [Fact]

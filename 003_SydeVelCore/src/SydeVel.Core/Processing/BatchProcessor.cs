@@ -79,6 +79,7 @@ public sealed class BatchProcessor
                     Log?.Invoke($"{t1:0} decode {Path.GetFileName(job.SourcePath)} {t1 - t0:0} ms (queue wait {sw.Elapsed.TotalMilliseconds - t1:0})");
                 }
                 catch (OperationCanceledException) { break; }
+                catch (System.Threading.Channels.ChannelClosedException) { break; } // the GPU stage has stopped
                 catch (Exception ex) { NoteError(job, ex); }
             }
         }, ct)).ToArray();
@@ -87,11 +88,11 @@ public sealed class BatchProcessor
 
         var gpuTask = Task.Factory.StartNew(() =>
         {
-            using var gpu = new GpuContext();
-            using var pipeline = new RenderPipeline(gpu);
-            if (Log != null && Environment.GetEnvironmentVariable("SYDEVEL_PROFILE") == "1") RenderPipeline.Profile = true;
             try
             {
+                using var gpu = new GpuContext();
+                using var pipeline = new RenderPipeline(gpu);
+                if (Log != null && Environment.GetEnvironmentVariable("SYDEVEL_PROFILE") == "1") RenderPipeline.Profile = true;
                 while (decodeQueue.Reader.WaitToReadAsync(ct).AsTask().GetAwaiter().GetResult())
                 {
                     while (decodeQueue.Reader.TryRead(out var item))
@@ -123,7 +124,7 @@ public sealed class BatchProcessor
                 }
             }
             catch (OperationCanceledException) { }
-            finally { encodeQueue.Writer.TryComplete(); }
+            finally { encodeQueue.Writer.TryComplete(); decodeQueue.Writer.TryComplete(); }
         }, ct, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 
         var encoders = Enumerable.Range(0, EncodeThreads).Select(_ => Task.Run(async () =>

@@ -4,10 +4,12 @@ using SydeVel.Core.Color;
 using SydeVel.Core.Export;
 using SydeVel.Core.Processing;
 using SydeVel.Core.Raw;
+using SydeVel.Core.Settings;
 
 namespace SydeVel.Tests;
 
-/// <summary>ImageExporter.Write for every format, read back by Magick.NET. HEIC goes through the sydevel-heifenc helper.</summary>
+/// <summary>ImageExporter.Write for every format, read back by Magick.NET. HEIC goes through the sydevel-heifenc helper.
+/// The batch's skip of existing outputs.</summary>
 [Collection("ImageExporter HEIC settings")]
 public sealed class ExportTests : IDisposable
 {
@@ -113,6 +115,22 @@ public sealed class ExportTests : IDisposable
         var iso = UltraHdr.IsoMetadata(new GainMapMetadata(0, 3, 1, 1 / 64.0, 1 / 64.0, 0, 3));
         Assert.Contains("urn:com:apple:photo:2020:aux:hdrgainmap", Encoding.ASCII.GetString(heic));
         Assert.True(heic.AsSpan().IndexOf([(byte)0, .. iso]) > 0);
+    }
+
+    [Fact]
+    public async Task BatchSkipsAnExistingOutputNamedFromTheMetadata()
+    {
+        string src = SyntheticDng.Write(Path.Combine(_dir.FullName, "a.dng"), 64, 48, (_, _) => (0.3, 0.3, 0.3));
+        File.WriteAllText(Path.Combine(_dir.FullName, "Canon EOS 5D Mark III_a.jpg"), "");
+        var export = new ExportSettings
+        {
+            OutputFolder = _dir.FullName, FileNameTemplate = "{camera}_{name}", ExistingFiles = ExistingFilePolicy.Skip,
+        };
+
+        var result = await new BatchProcessor().RunAsync([new BatchJob(src, new EditSettings())], export);
+
+        Assert.Equal((1, 0, 0), (result.Skipped, result.Completed, result.Failed));
+        Assert.Single(Directory.GetFiles(_dir.FullName, "*.jpg"));
     }
 
     [Fact]

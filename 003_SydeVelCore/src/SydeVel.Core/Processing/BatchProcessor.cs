@@ -64,14 +64,14 @@ public sealed class BatchProcessor
                 int i = Interlocked.Increment(ref next);
                 if (i >= jobs.Count || ct.IsCancellationRequested) break;
                 var job = jobs[i];
-                if (export.ExistingFiles == ExistingFilePolicy.Skip && File.Exists(BuildOutputPath(job.SourcePath, export, i, null)))
-                {
-                    lock (gate) skipped++;
-                    Report();
-                    continue;
-                }
                 try
                 {
+                    if (export.ExistingFiles == ExistingFilePolicy.Skip && File.Exists(BuildOutputPath(job.SourcePath, export, i, RawDecoder.ReadMetadata(job.SourcePath))))
+                    {
+                        lock (gate) skipped++;
+                        Report();
+                        continue;
+                    }
                     double t0 = sw.Elapsed.TotalMilliseconds;
                     var raw = RawDecoder.Decode(job.SourcePath, ct);
                     double t1 = sw.Elapsed.TotalMilliseconds;

@@ -44,6 +44,19 @@ public sealed class RawDecoderTests : IDisposable
     }
 
     [Fact]
+    public void Decode_NonBayerPattern_IsDevelopedByLibRaw_AndKeepsTheOrientation()
+    {
+        // A 6×6 (X-Trans style) pattern is not a 2×2 Bayer filter: LibRaw demosaics it (512 px a side at least), unrotated.
+        byte[] xtrans = [1, 1, 0, 1, 1, 2, 1, 1, 2, 1, 1, 0, 2, 0, 1, 0, 2, 1, 1, 1, 2, 1, 1, 0, 1, 1, 0, 1, 1, 2, 0, 2, 1, 2, 0, 1];
+        var o = new DngOptions { Cfa = xtrans, Orientation = 6, Preview = false };
+        var raw = RawDecoder.Decode(SyntheticDng.Write(Path.Combine(_dir, "x.dng"), 540, 516, Scene, o));
+
+        Assert.False(raw.IsBayer);
+        Assert.Equal((540, 516), (raw.Width, raw.Height));
+        Assert.Equal(6, raw.Flip); // 90° clockwise, applied by the geometry
+    }
+
+    [Fact]
     public void ReadMetadata_ReadsTimestampAndFallsBackToMake()
     {
         var o = new DngOptions { Taken = new DateTime(2023, 12, 24, 18, 30, 15), Preview = false };

@@ -1,4 +1,4 @@
-// Test helper: writes a small synthetic DNG (CFA RGGB, 16-bit uncompressed, levels, colour matrix, as-shot neutral,
+// Test helper: writes a small synthetic DNG (CFA RGGB or 6×6, 16-bit uncompressed, levels, colour matrix, as-shot neutral,
 // Exif IFD, optional JPEG preview in a SubIFD) that LibRaw 0.20 reads like a camera file.
 using System.Text;
 using ImageMagick;
@@ -16,6 +16,9 @@ public sealed class DngOptions
     public DateTime Taken = new(2024, 5, 1, 12, 0, 0);
     /// <summary>Small embedded JPEG preview (SubIFD), for ExtractPreview / thumbs.</summary>
     public bool Preview = true;
+    /// <summary>CFA pattern, 2×2 or 6×6 (0 = R, 1 = G, 2 = B), and the TIFF orientation.</summary>
+    public byte[] Cfa = [0, 1, 1, 2];
+    public ushort Orientation = 1;
 }
 
 public static class SyntheticDng
@@ -38,12 +41,14 @@ public static class SyntheticDng
         w.Write(0u); // IFD0 offset, patched below
 
         var raw = new byte[width * height * 2];
+        int n = o.Cfa.Length == 36 ? 6 : 2;
         for (int y = 0; y < height; y++)
         {
             for (int x = 0; x < width; x++)
             {
                 var (r, g, b) = scene(x, y);
-                double v = (y & 1) == 0 ? (x & 1) == 0 ? r : g : (x & 1) == 0 ? g : b;
+                int c = o.Cfa[y % n * n + x % n];
+                double v = c == 0 ? r : c == 1 ? g : b;
                 var level = (ushort)Math.Round(o.Black + Math.Clamp(v, 0, 1) * (o.White - o.Black));
                 BitConverter.TryWriteBytes(raw.AsSpan((y * width + x) * 2), level);
             }
@@ -56,9 +61,10 @@ public static class SyntheticDng
         var ifd0 = new List<Entry>
         {
             Long(254, 0), Long(256, (uint)width), Long(257, (uint)height), Short(258, 16), Short(259, 1),
-            Short(262, 32803), Ascii(271, o.Make), Ascii(272, o.Model), Long(273, rawAt), Short(277, 1),
-            Long(278, (uint)height), Long(279, (uint)raw.Length), Ascii(306, date), Short(33421, 2, 2),
-            new(33422, 1, 4, [0, 1, 1, 2]), new(50706, 1, 4, [1, 4, 0, 0]), Ascii(50708, o.Model),
+            Short(262, 32803), Ascii(271, o.Make), Ascii(272, o.Model), Long(273, rawAt), Short(274, o.Orientation),
+            Short(277, 1), Long(278, (uint)height), Long(279, (uint)raw.Length), Ascii(306, date),
+            Short(33421, (ushort)n, (ushort)n), new(33422, 1, (uint)o.Cfa.Length, o.Cfa), new(50706, 1, 4, [1, 4, 0, 0]),
+            Ascii(50708, o.Model),
             Long(50714, (uint)o.Black), Long(50717, (uint)o.White), Rational(50721, true, ColorMatrix),
             Rational(50728, false, o.AsShotNeutral.R, o.AsShotNeutral.G, o.AsShotNeutral.B), Short(50778, 21),
         };

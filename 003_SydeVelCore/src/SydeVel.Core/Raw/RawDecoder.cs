@@ -174,7 +174,7 @@ public static class RawDecoder
             DaylightMultipliers = preMul,
             RgbCam = rgbCam.IsZero ? Mat3.Identity : rgbCam,
             XyzToCam = xyzToCam,
-            Flip = 0,
+            Flip = sizes.Flip,
             Metadata = meta,
         };
     }

@@ -129,5 +129,12 @@ public class GeometryModelTests
         var off = Create(Canon(), s);
         Assert.Equal(DistortionModel.None, off.DistModel);
         Assert.Null(off.VigTerms);
+
+        // A mount prefix ending in F is no aperture; a company name as make and an empty make still match.
+        Assert.Equal((24.0, 105.0, 4.0), LensDatabase.ParseLensName("EF24-105mm f/4L IS USM"));
+        Assert.Equal((18.0, 55.0, 2.8), LensDatabase.ParseLensName("XF18-55mmF2.8-4 R LM OIS"));
+        var db = LensDatabase.Default;
+        Assert.Equal("Nikon D750", db.FindCamera("NIKON CORPORATION", "NIKON D750")?.Model);
+        Assert.Equal("Canon EF 24-105mm f/4L IS USM", db.AutoDetect("EF24-105mm f/4L IS USM", null, "", "", 24, 105, 0)?.DisplayName);
     }
 }

@@ -43,7 +43,8 @@ public sealed class LensDatabase
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly Regex FocalRx = new(@"(\d+(?:\.\d+)?)\s*(?:-\s*(\d+(?:\.\d+)?))?\s*mm", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex ApertureRx = new(@"(?:f\s*/?\s*|1\s*:\s*)(\d+(?:\.\d+)?)(?:\s*-\s*(\d+(?:\.\d+)?))?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    // A number that runs on into "mm" is the focal length after a mount prefix ending in F ("EF24-105mm"), not an aperture.
+    private static readonly Regex ApertureRx = new(@"(?:f\s*/?\s*|1\s*:\s*)(\d+(?:\.\d+)?)(?![\d.]*\s*(?:-\s*[\d.]+\s*)?mm)(?:\s*-\s*(\d+(?:\.\d+)?))?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static double D(XElement e, string attr, double def = 0)
     {
@@ -287,7 +288,8 @@ public sealed class LensDatabase
 
     private CameraProfile? FindCameraCore(string make, string model)
     {
-        string m = Normalize(model).Replace(Normalize(make), "").Trim();
+        string brand = Normalize(make.Split(' ')[0]);
+        string m = (brand.Length > 0 ? Normalize(model).Replace(brand, "") : Normalize(model)).Trim();
         CameraProfile? best = null;
         foreach (var c in Cameras)
         {

@@ -136,7 +136,8 @@ public sealed class CurveEditor : FrameworkElement
         double minX = _dragIndex > 0 ? pts[_dragIndex - 1].X + eps : 0;
         double maxX = _dragIndex < pts.Count - 1 ? pts[_dragIndex + 1].X - eps : 1;
         if (_dragIndex == 0) { maxX = Math.Min(maxX, 0.99); }
-        pts[_dragIndex] = new CurvePoint(Math.Clamp(np.X, minX, maxX), np.Y);
+        // Neighbours closer than 2·eps leave no room to move: the point keeps its X.
+        pts[_dragIndex] = new CurvePoint(minX <= maxX ? Math.Clamp(np.X, minX, maxX) : pts[_dragIndex].X, np.Y);
         Points = pts;
         RaiseEvent(new RoutedEventArgs(CurveChangedEvent));
     }

@@ -192,17 +192,16 @@ public static class AutoAdjust
         if (n == 0) return null;
 
         // Rendered Rec.2020 → camera RGB, then remove the current multipliers.
-        var cam = new Vec3(r / n, g / n, b / n);
-        var rgb2020ToXyz = ColorMath.Rec709ToRec2020 * raw.RgbCam;
-        var xyz = rgb2020ToXyz.Inverse().Mul(cam);
+        var rendered = new Vec3(r / n, g / n, b / n);
+        var camToRec2020 = ColorMath.Rec709ToRec2020 * raw.RgbCam;
+        var camera = camToRec2020.Inverse().Mul(rendered);
 
         var m = pipeline.ResolveWhiteBalance(raw, s.WhiteBalance);
-        var unapplied = new Vec3(xyz.X / m.X, xyz.Y / m.Y, xyz.Z / m.Z);
+        var unapplied = new Vec3(camera.X / m.X, camera.Y / m.Y, camera.Z / m.Z);
         if (unapplied.X <= 0 || unapplied.Y <= 0 || unapplied.Z <= 0) return null;
 
         // multipliers that make it neutral, normalized to G
         var desired = new Vec3(unapplied.Y / unapplied.X, 1, unapplied.Y / unapplied.Z);
-        var cct = ColorMath.CctFromMultipliers(raw.XyzToCam, desired);
-        return cct;
+        return ColorMath.CctFromMultipliers(raw.XyzToCam, desired);
     }
 }

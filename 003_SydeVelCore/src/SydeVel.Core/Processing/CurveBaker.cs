@@ -52,7 +52,7 @@ public static class CurveBaker
           var m = new MonotoneCurve(curves.Master);
           var ch = new MonotoneCurve[] { new(curves.Red), new(curves.Green), new(curves.Blue) };
           var lv = new LevelsChannel[] { levels.Red, levels.Green, levels.Blue };
-          const int N = 1024;
+          const int N = LutSize;
           var lut = new float[N * 4];
           for (int i = 0; i < N; i++)
           {
@@ -76,7 +76,7 @@ public static class CurveBaker
      {
           var m = new MonotoneCurve(master);
           var ch = new MonotoneCurve[] { new MonotoneCurve(r), new MonotoneCurve(g), new MonotoneCurve(b) };
-          const int N = 1024;
+          const int N = LutSize;
           var lut = new float[N * 4];
           for (int i = 0; i < N; i++)
           {

@@ -259,8 +259,7 @@ public sealed class RenderPipeline : IDisposable
         {
             var nw = (levelW + 1) / 2;
             var nh = (levelH + 1) / 2;
-            GpuTexture next = null!;
-            next = _gpu.CreateTexture(nw, nh, Format.R32G32B32A32_Float, uav: true, srv: true);
+            var next = _gpu.CreateTexture(nw, nh, Format.R32G32B32A32_Float, uav: true, srv: true);
             _gpu.SetConstants(0, new PrepareCB { Size = new I4(nw, nh, levelW, levelH) });
             _gpu.Dispatch(_gpu.Shader("Prepare.hlsl", "CSDownsample2x"), nw, nh,
                 [null, null, null, cur.Srv], [null, next.Uav]);
@@ -415,7 +414,6 @@ public sealed class RenderPipeline : IDisposable
             return _src;
         }
 
-        var sw = System.Diagnostics.Stopwatch.StartNew();
         GpuTexture src;
         int w, h;
 
@@ -567,24 +565,24 @@ public sealed class RenderPipeline : IDisposable
         _spotBuf?.Dispose();
         (_spotBuf, _spotSrv) = _gpu.CreateStructured(data, 8);
 
-        var ringBytes = spots.Count * 32;
-        if (ringBytes > _ringCapacity)
+        var ringEntries = spots.Count * 32;
+        if (ringEntries > _ringCapacity)
         {
             _ringUav?.Dispose();
             _ringSrv?.Dispose();
             _ringBuf?.Dispose();
-            _ringCapacity = Math.Max(ringBytes, 8192);
+            _ringCapacity = Math.Max(ringEntries, 8192);
             (_ringBuf, _ringSrv, _ringUav) = _gpu.CreateRwFloat4(_ringCapacity);
         }
 
         // Pixel positions are stored at full resolution; at reduced level they must be scaled down, and
         // source positions shift by the crop offset (the working image already starts at the crop origin).
         var mapScale = 1.0 / (1 << level);
-        var full = _srcRoi;
+        var roi = _srcRoi;
         _gpu.SetConstants(0, new RetouchCB
         {
             Size = new I4(src.Width, src.Height, spots.Count, 0),
-            Map = new Vector4((float)mapScale, (float)(full.X * mapScale), (float)(full.Y * mapScale), 0),
+            Map = new Vector4((float)mapScale, (float)(roi.X * mapScale), (float)(roi.Y * mapScale), 0),
         });
         _gpu.DispatchGroups(_gpu.Shader("Retouch.hlsl", "CSRing"), spots.Count, 1, [src.Srv, _spotSrv], [null, _ringUav]);
 
@@ -632,8 +630,8 @@ public sealed class RenderPipeline : IDisposable
         var ycc2 = _gpu.Ensure(ref _ycc2, w, h, Format.R16G16B16A16_Float);
         var ycc3 = _gpu.Ensure(ref _ycc3, w, h, Format.R16G16B16A16_Float);
         var ycc4 = _gpu.Ensure(ref _ycc4, w, h, Format.R16G16B16A16_Float);
-        var ytA = _gpu.Ensure(ref _acc0, w, h, Format.R16G16B16A16_Float);
-        var ytB = _gpu.Ensure(ref _acc1, w, h, Format.R16G16B16A16_Float);
+        var detailA = _gpu.Ensure(ref _acc0, w, h, Format.R16G16B16A16_Float);
+        var detailB = _gpu.Ensure(ref _acc1, w, h, Format.R16G16B16A16_Float);
 
         var cb = new DenoiseCB { Size = new I4(w, h, 0, 0) };
         _gpu.SetConstants(0, cb);
@@ -667,31 +665,31 @@ public sealed class RenderPipeline : IDisposable
             var lumaSigma = doWavelet ? lumaStrength * 0.03 * sigmaScale * levelScale : 0.0;
             var chromaSigma = d.ChromaStrength / 100.0 * 0.035 * sigmaScale * Math.Sqrt(levelScale);
             // per-scale threshold multipliers; reduced levels run fewer scales
-            double[] satLumaMul = [1.0, 0.45, 0.25, 0.15, 0.10];
-            double[] satChromaMul = [1.0, 0.85, 0.65, 0.50, 0.35];
+            double[] lumaThreshMul = [1.0, 0.45, 0.25, 0.15, 0.10];
+            double[] chromaThreshMul = [1.0, 0.85, 0.65, 0.50, 0.35];
             var scales = 5 - Math.Min(level, 2);
 
             var filterIn = current;
             var filterOut = ycc2;
-            var satIn = ytA;
-            var satOut = ytB;
+            var detailIn = detailA;
+            var detailOut = detailB;
             for (var i = 0; i < scales; i++)
             {
                 cb.Size = new I4(w, h, 1 << i, i);
                 cb.Params = new Vector4(0, 0, 0.05f, i == 0 ? 1 : 0);
                 cb.Thresh = new Vector4(
-                    (float)(lumaSigma * satLumaMul[i]),
-                    (float)(chromaSigma * satChromaMul[i]),
+                    (float)(lumaSigma * lumaThreshMul[i]),
+                    (float)(chromaSigma * chromaThreshMul[i]),
                     0,
                     0);
                 _gpu.SetConstants(0, cb);
                 _gpu.Dispatch(_gpu.Shader("Denoise.hlsl", "CSAtrous"), w, h,
-                    [filterIn.Srv, null, i == 0 ? null : satIn.Srv], [filterOut.Uav, satOut.Uav]);
+                    [filterIn.Srv, null, i == 0 ? null : detailIn.Srv], [filterOut.Uav, detailOut.Uav]);
                 filterIn = filterOut;
                 filterOut = ReferenceEquals(filterOut, ycc2) ? ycc3 : ycc2;
-                var t = satIn;
-                satIn = satOut;
-                satOut = t;
+                var t = detailIn;
+                detailIn = detailOut;
+                detailOut = t;
             }
 
             // residual base + accumulated detail
@@ -699,7 +697,7 @@ public sealed class RenderPipeline : IDisposable
             _gpu.SetConstants(0, cb);
             var combined = ycc4;
             _gpu.Dispatch(_gpu.Shader("Denoise.hlsl", "CSAtrousCombine"), w, h,
-                [filterIn.Srv, null, satIn.Srv], [combined.Uav]);
+                [filterIn.Srv, null, detailIn.Srv], [combined.Uav]);
             current = combined;
         }
 
@@ -719,7 +717,7 @@ public sealed class RenderPipeline : IDisposable
     {
         // The model computes positions in full-resolution source pixels; the working image is at 1/2^level.
         var s = 1.0 / (1 << level);
-        var camToWor = geo.TToC;
+        var tToC = geo.TToC;
 
         // TCA: lens terms plus the user's red/blue sliders.
         var tca = geo.TcaTerms;
@@ -730,9 +728,9 @@ public sealed class RenderPipeline : IDisposable
             OutSize = new I4(outW, outH, src.Width, src.Height),
             OutToT0 = outToT.Row0,
             OutToT1 = outToT.Row1,
-            H0 = camToWor.Row(0),
-            H1 = camToWor.Row(1),
-            H2 = camToWor.Row(2),
+            H0 = tToC.Row(0),
+            H1 = tToC.Row(1),
+            H2 = tToC.Row(2),
             Lens0 = new Vector4((float)geo.CenterX, (float)geo.CenterY, (float)geo.NormScale, (int)geo.DistModel),
             Lens1 = new Vector4((float)geo.DistTerms[0], (float)geo.DistTerms[1], (float)geo.DistTerms[2],
                 (float)geo.ManualK),
@@ -763,13 +761,13 @@ public sealed class RenderPipeline : IDisposable
     /// Maps a low-resolution texture (at most <paramref name="maxSide"/> on the longer edge) onto the crop,
     /// or onto the whole uncropped frame when <paramref name="fullFrame"/> is set.
     /// </summary>
-    private (Affine OutToLow, int W, int H) LowResMapping(GeometryModel geo, bool fullFrame,
+    private (Affine LowToT, int W, int H) LowResMapping(GeometryModel geo, bool fullFrame,
                                                            int maxSide = 768)
     {
         double cx, cy, cw, ch;
         if (fullFrame)
         {
-            (cx, cy, cw, ch) = ((double, double, double, double))(0.0, 0.0, geo.Width, geo.Height);
+            (cx, cy, cw, ch) = (0.0, 0.0, geo.Width, geo.Height);
         }
         else
         {
@@ -778,8 +776,8 @@ public sealed class RenderPipeline : IDisposable
         var e = maxSide / Math.Max(cw, ch);
         var w = Math.Max(8, (int)Math.Round(cw * e));
         var h = Math.Max(8, (int)Math.Round(ch * e));
-        var lowToSrc = new Affine(cw / w, 0, cx, 0, ch / h, cy);
-        return (lowToSrc, w, h);
+        var lowToT = new Affine(cw / w, 0, cx, 0, ch / h, cy);
+        return (lowToT, w, h);
     }
 
     /// <summary>
@@ -797,11 +795,11 @@ public sealed class RenderPipeline : IDisposable
     private GpuTexture ComputeBases(RawImage raw, GeometryModel geo, EditSettings s, double exposureMul,
                                     bool fullFrame, out Vector3 atmos)
     {
-        var (outToLow, w, h) = LowResMapping(geo, fullFrame);
+        var (lowToT, w, h) = LowResMapping(geo, fullFrame);
         var low = _gpu.Ensure(ref _geoLow, w, h, Format.R16G16B16A16_Float);
         // Bases are coarse tonality estimates, so they are computed from the reduced source.
         var (src, srcLevel) = EnsureLowSource(raw, s);
-        RunWarp(geo, outToLow, low, src, srcLevel, SourceRoi.Zero);
+        RunWarp(geo, lowToT, low, src, srcLevel, SourceRoi.Zero);
 
         atmos = new Vector3(1f);
         var dehaze = System.Math.Abs(s.Tone.Dehaze) > 0.5;
@@ -951,7 +949,7 @@ public sealed class RenderPipeline : IDisposable
             var baked = CurveBaker.BakeUser(s.Levels, s.Curves);
             if (baked != null)
             {
-                (_userCurveTex, _userCurveSrv) = _gpu.CreateTexture1D(baked, 1024);
+                (_userCurveTex, _userCurveSrv) = _gpu.CreateTexture1D(baked, CurveBaker.LutSize);
             }
 
             _userCurveKey = userKey;
@@ -967,7 +965,7 @@ public sealed class RenderPipeline : IDisposable
             if (film != null)
             {
                 var baked = CurveBaker.BakeCurves(film.Master, film.Red, film.Green, film.Blue);
-                (_filmCurveTex, _filmCurveSrv) = _gpu.CreateTexture1D(baked, 1024);
+                (_filmCurveTex, _filmCurveSrv) = _gpu.CreateTexture1D(baked, CurveBaker.LutSize);
             }
 
             _filmCurveKey = filmKey;
@@ -989,9 +987,9 @@ public sealed class RenderPipeline : IDisposable
                     (_lutTex, _lutSrv) = _gpu.CreateTexture3D(lut.Rgba, lut.Size);
                     _lutSize = lut.Size;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    _ = ex; // bad LUT file: skip it, keep rendering without it
+                    // bad LUT file: skip it, keep rendering without it
                 }
             }
 
@@ -1027,7 +1025,7 @@ public sealed class RenderPipeline : IDisposable
         }
         else
         {
-            (cx, cy, cw, ch) = ((double, double, double, double))(0.0, 0.0, geo.Width, geo.Height);
+            (cx, cy, cw, ch) = (0.0, 0.0, geo.Width, geo.Height);
         }
 
         var ax = (float)(outToT.A / cw);
@@ -1226,16 +1224,16 @@ public sealed class RenderPipeline : IDisposable
                 (maxSx, y),
             })
             {
-                var (m, k) = geo.MapTToS(u, v);
-                minX = Math.Min(minX, m);
-                maxX = Math.Max(maxX, m);
-                minY = Math.Min(minY, k);
-                maxY = Math.Max(maxY, k);
+                var (sx, sy) = geo.MapTToS(u, v);
+                minX = Math.Min(minX, sx);
+                maxX = Math.Max(maxX, sx);
+                minY = Math.Min(minY, sy);
+                maxY = Math.Max(maxY, sy);
             }
         }
 
-        var fw = s.Retouch; // spots touching the window extend it by their source area
-        foreach (var sp in fw.Spots)
+        // spots touching the window extend it by their source area
+        foreach (var sp in s.Retouch.Spots)
         {
             var r = sp.Radius * raw.Width * 1.5;
             var cx0 = sp.X * raw.Width;
@@ -1411,25 +1409,24 @@ public sealed class RenderPipeline : IDisposable
         if (o.Width is { } tw && o.Height is { } th && (tw != w || th != h) && tw > 0 && th > 0)
         {
             // Separable resize: horizontal pass, then vertical pass.
-            int tgtW = tw, tgtH = th;
-            _resH = _gpu.Ensure(ref _resH, tgtW, srcH, Format.R16G16B16A16_Float);
-            _resV = _gpu.Ensure(ref _resV, tgtW, tgtH, Format.R16G16B16A16_Float);
+            _resH = _gpu.Ensure(ref _resH, tw, srcH, Format.R16G16B16A16_Float);
+            _resV = _gpu.Ensure(ref _resV, tw, th, Format.R16G16B16A16_Float);
             var res = _gpu.Shader("Output.hlsl", "CSResize");
             _gpu.SetConstants(1, new ResizeCB
             {
-                RSize = new I4(tgtW, srcH, srcW, srcH),
-                RScale = new Vector4((float)srcW / tgtW, 1, 0, 0),
+                RSize = new I4(tw, srcH, srcW, srcH),
+                RScale = new Vector4((float)srcW / tw, 1, 0, 0),
             });
-            _gpu.Dispatch(res, tgtW, srcH, [null, source.Srv], [null, null, null, _resH.Uav]);
+            _gpu.Dispatch(res, tw, srcH, [null, source.Srv], [null, null, null, _resH.Uav]);
             _gpu.SetConstants(1, new ResizeCB
             {
-                RSize = new I4(tgtW, tgtH, tgtW, srcH),
-                RScale = new Vector4((float)srcH / tgtH, 0, 0, 0),
+                RSize = new I4(tw, th, tw, srcH),
+                RScale = new Vector4((float)srcH / th, 0, 0, 0),
             });
-            _gpu.Dispatch(res, tgtW, tgtH, [null, _resH.Srv], [null, null, null, _resV.Uav]);
+            _gpu.Dispatch(res, tw, th, [null, _resH.Srv], [null, null, null, _resV.Uav]);
             source = _resV;
-            srcW = tgtW;
-            srcH = tgtH;
+            srcW = tw;
+            srcH = th;
         }
 
         var final = o.EightBit
@@ -1554,15 +1551,15 @@ public sealed class RenderPipeline : IDisposable
         var geo = CreateGeometry(raw, s, applyCrop: !fullFrame);
 
         var (source, level) = EnsureLowSource(raw, s);
-        var (outToLow, w, h) = LowResMapping(geo, fullFrame, maxSide);
-        GpuTexture? defaul = null;
+        var (lowToT, w, h) = LowResMapping(geo, fullFrame, maxSide);
+        GpuTexture? ownLow = null;
         var low = maxSide == 768 // default size → reuse the bases scratch
             ? _gpu.Ensure(ref _geoLow, w, h, Format.R16G16B16A16_Float)
-            : _gpu.Ensure(ref defaul, w, h, Format.R16G16B16A16_Float);
-        RunWarp(geo, outToLow, low, source, level, SourceRoi.Zero);
+            : _gpu.Ensure(ref ownLow, w, h, Format.R16G16B16A16_Float);
+        RunWarp(geo, lowToT, low, source, level, SourceRoi.Zero);
         var data = new byte[w * h * 8];
         _gpu.Readback(low, data, 8);
-        defaul?.Dispose();
+        ownLow?.Dispose();
 
         var halves = MemoryMarshal.Cast<byte, Half>(data);
         var f = new float[halves.Length];

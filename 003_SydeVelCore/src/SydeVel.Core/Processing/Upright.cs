@@ -171,9 +171,8 @@ public static class Upright
             theta1 = MeanAngle(tight);
             vp1 = new Vec3(Math.Cos(theta1), Math.Sin(theta1), 0);
         }
-        double score1 = segs.Where(s => Consistency(s, vp1) < thr).Sum(s => s.Len);
+        score = segs.Where(s => Consistency(s, vp1) < thr).Sum(s => s.Len);
 
-        score = score1;
         return vp1;  // the vanishing point that generated the tight orientation family
     }
 
@@ -274,8 +273,8 @@ public static class Upright
         bg.Aspect = 0; bg.Scale = 100;
         GeometryModel baselineModel = pipeline.CreateGeometry(raw, baseline, includeUserStraighten: false);
         var render = pipeline.RenderAnalysis(raw, baseline, fullFrame: true, maxSide: 1400);
-        int w = render.Item1, h = render.Item2;
-        float[] px = render.Item3;
+        int w = render.Width, h = render.Height;
+        float[] px = render.Rgba;
         double sx = (double)baselineModel.Width / w, sy = (double)baselineModel.Height / h;
         double focalPixels = baselineModel.FocalPx;
 
@@ -353,10 +352,10 @@ public static class Upright
         }
         if (useH)
         {
-            double seemsLateralDirV = Math.Abs(Normalize(vpH!.Value).Z);
+            double vpHZ = Math.Abs(Normalize(vpH!.Value).Z);
             // Roll is read from the horizontal vanishing point only when it lies at
             // infinity; a finite one also carries yaw, which would be mis-attributed to roll.
-            if (seemsLateralDirV < 1e-6)
+            if (vpHZ < 1e-6)
             {
                 Vec3 nu = Normalize(vpH!.Value);
                 if (nu.X < 0) { nu = nu * -1.0; }

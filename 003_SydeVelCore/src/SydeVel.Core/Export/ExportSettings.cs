@@ -50,8 +50,7 @@ public sealed class ExportSettings
 
     public ExportSettings Clone()
     {
-        var copy = (ExportSettings)MemberwiseClone();
-        return copy;
+        return (ExportSettings)MemberwiseClone();
     }
 
     /// <summary>Output dimensions for a source of the given size.</summary>

@@ -23,7 +23,6 @@ public static class IccProfile
     {
         var d50 = Chromaticity.D50;
         var bradford = ColorMath.Bradford(cs.White, d50);
-        var chad = bradford;
         var m = bradford * cs.RgbToXyz;
         string desc = linear ? cs.Name + " (linear)" : cs.Name;
 
@@ -35,7 +34,7 @@ public static class IccProfile
             ("rXYZ", Xyz(m.M00, m.M10, m.M20)),
             ("gXYZ", Xyz(m.M01, m.M11, m.M21)),
             ("bXYZ", Xyz(m.M02, m.M12, m.M22)),
-            ("chad", Sf32(chad)),
+            ("chad", Sf32(bradford)),
         };
         byte[] trc;
         if (linear)
@@ -46,23 +45,22 @@ public static class IccProfile
             trc = CurveGamma(cs.Gamma);
         int n = tags.Count + 3;
         int headerSize = 128 + 4 + n * 12;
-        int ms = headerSize;
         var tagOffs = new List<(string sig, int off, int len)>();
         using var body = new MemoryStream();
         foreach (var (sig, data) in tags)
         {
-            tagOffs.Add((sig, ms + (int)body.Length, data.Length));
+            tagOffs.Add((sig, headerSize + (int)body.Length, data.Length));
             body.Write(data);
             while (body.Length % 4 != 0) body.WriteByte(0);
         }
-        int trcOff = ms + (int)body.Length;
+        int trcOff = headerSize + (int)body.Length;
         body.Write(trc);
         while (body.Length % 4 != 0) body.WriteByte(0);
         tagOffs.Add(("rTRC", trcOff, trc.Length));
         tagOffs.Add(("gTRC", trcOff, trc.Length));
         tagOffs.Add(("bTRC", trcOff, trc.Length));
 
-        int total = ms + (int)body.Length;
+        int total = headerSize + (int)body.Length;
         var h = new byte[total];
         var sp = h.AsSpan();
         BinaryPrimitives.WriteUInt32BigEndian(sp, (uint)total);
@@ -90,7 +88,7 @@ public static class IccProfile
             BinaryPrimitives.WriteUInt32BigEndian(sp.Slice(dp + 8), (uint)len);
             dp += 12;
         }
-        body.ToArray().CopyTo(h, ms);
+        body.ToArray().CopyTo(h, headerSize);
         return h;
     }
 

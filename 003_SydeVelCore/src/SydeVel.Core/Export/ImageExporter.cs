@@ -152,7 +152,7 @@ public static class ImageExporter
         // The renderer bakes orientation into the pixels, so never carry the raw Orientation tag through.
         e.SetValue(ExifTag.Orientation, (ushort)1);
 
-        // Artist is copyright info, so it's embedded in both Full and CopyrightOnly metadata modes.
+        // Artist is copyright info, so it's embedded in every metadata mode but None.
         // The explicit Artist setting takes precedence; otherwise fall back to the camera's own Artist tag.
         var artist = !string.IsNullOrWhiteSpace(s.Artist) ? s.Artist : meta.Artist;
         if (!string.IsNullOrWhiteSpace(artist)) e.SetValue(ExifTag.Artist, artist);

@@ -140,7 +140,7 @@ public sealed class LensDatabase
                         AspectRatio = cal.Attribute("aspect-ratio") != null ? ParseAspect((string?)cal.Attribute("aspect-ratio"), aspect) : aspect,
                     };
 
-                    var redMap = cal.Elements("real-focal-length")
+                    var realFocalMap = cal.Elements("real-focal-length")
                         .ToDictionary(e => D(e, "focal"), e => D(e, "real-focal"));
 
                     foreach (var dEl in cal.Elements("distortion"))
@@ -149,7 +149,7 @@ public sealed class LensDatabase
                         double focal = D(dEl, "focal");
                         double real = dEl.Attribute("real-focal") != null
                             ? D(dEl, "real-focal")
-                            : redMap.TryGetValue(focal, out double rf) ? rf : focal;
+                            : realFocalMap.TryGetValue(focal, out double rf) ? rf : focal;
 
                         switch (model)
                         {

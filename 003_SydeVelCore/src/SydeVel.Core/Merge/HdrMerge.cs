@@ -34,7 +34,7 @@ public static class HdrMerge
         IReadOnlyList<RawImage> raws, EditSettings settings, HdrMergeOptions o, IProgress<string>? progress = null)
     {
         if (raws.Count < 2) throw new ArgumentException("At least two frames are needed");
-        var focals = raws.Select(r => (float)r.Metadata.FocalLength).Where(f => f > 0).ToList();
+        var focals = raws.Select(r => r.Metadata.FocalLength).Where(f => f > 0).ToList();
         if (focals.Count > 1 && focals.Max() > focals.Min() * 1.05)
             throw new InvalidOperationException(
                 $"The frames were taken at different focal lengths ({focals.Min():0}-{focals.Max():0} mm). "
@@ -78,18 +78,18 @@ public static class HdrMerge
         var exposure = frames.Select(f => f.Exposure / frames[refIdx].Exposure).ToArray();
         // Working resolution
         int k = Math.Max(1, Math.Max(w, h) / 1600);
-        List<(int w, int h, float[] lum, float[] alpha)> small = frames.Select(f => MergeUtil.Downsample(f, k)).ToList();
+        List<(int w, int h, float[] rgb, float[] alpha)> small = frames.Select(f => MergeUtil.Downsample(f, k)).ToList();
         int lw = small[0].w, lh = small[0].h;
-        var (lo, hi) = MergeUtil.LogRange(small[refIdx].lum, small[refIdx].alpha, 1.0);
+        var (lo, hi) = MergeUtil.LogRange(small[refIdx].rgb, small[refIdx].alpha, 1.0);
 
         var log = new List<string>();
         var warped = new Half[n][];
         var aligns = new string[n];
-        var smallProc = new (float[] lum, float[] alpha)[n];
+        var smallProc = new (float[] rgb, float[] alpha)[n];
         warped[refIdx] = frames[refIdx].Rgba;
-        smallProc[refIdx] = (small[refIdx].lum, small[refIdx].alpha);
+        smallProc[refIdx] = (small[refIdx].rgb, small[refIdx].alpha);
 
-        using var refGray = MergeUtil.ToGray8(small[refIdx].lum, small[refIdx].alpha, lw, lh, 1, lo, hi);
+        using var refGray = MergeUtil.ToGray8(small[refIdx].rgb, small[refIdx].alpha, lw, lh, 1, lo, hi);
         using var refFeatures = o.AutoAlign ? MergeUtil.Detect(refGray) : null;
         for (int i = 0; i < n; i++)
         {
@@ -99,11 +99,11 @@ public static class HdrMerge
             if (o.AutoAlign)
             {
                 progress?.Report("Aligning " + frames[i].Name);
-                using var mg = MergeUtil.ToGray8(small[i].lum, small[i].alpha, lw, lh, 1 / exposure[i], lo, hi);
+                using var mg = MergeUtil.ToGray8(small[i].rgb, small[i].alpha, lw, lh, 1 / exposure[i], lo, hi);
                 using var mf = MergeUtil.Detect(mg);
                 var (a, c) = MergeUtil.Match(mf, refFeatures!);
                 (double[] m, bool[] inliers)? hom = MergeUtil.Homography(a, c, 2.5, 20);
-                using var overlap = OverlapMask(small[refIdx].lum, small[refIdx].alpha, lw, lh, exposure[i], out var coverage);
+                using var overlap = OverlapMask(small[refIdx].rgb, small[refIdx].alpha, lw, lh, exposure[i], out var coverage);
                 if (hom != null && Plausible(hom.Value.m, lw, lh))
                 {
                     double[] cand = hom.Value.m;
@@ -133,7 +133,7 @@ public static class HdrMerge
                     if (ecc != null)
                     {
                         m = MergeUtil.ScaleHomography(ecc, k);
-                        how = $"ECC";
+                        how = "ECC";
                     }
                 }
             }
@@ -150,8 +150,8 @@ public static class HdrMerge
                 + Math.Abs(m[4] - 1) + Math.Abs(m[5]) + Math.Abs(m[6]) + Math.Abs(m[7]) < 1e-9;
             progress?.Report("Warping " + frames[i].Name);
             warped[i] = identity ? frames[i].Rgba : MergeUtil.WarpFrame(frames[i], m, w, h);
-            (int w, int h, float[] lum, float[] alpha) wp = MergeUtil.Downsample(new LinearFrame { Width = w, Height = h, Rgba = warped[i] }, k);
-            smallProc[i] = (wp.lum, wp.alpha);
+            (int w, int h, float[] rgb, float[] alpha) wp = MergeUtil.Downsample(new LinearFrame { Width = w, Height = h, Rgba = warped[i] }, k);
+            smallProc[i] = (wp.rgb, wp.alpha);
         }
 
         // Exposure refined on the aligned frames
@@ -159,14 +159,14 @@ public static class HdrMerge
         {
             if (i == refIdx) continue;
             var r = new List<double>();
-            var (lumI, alpI) = smallProc[i];
-            var (lumR, alpR) = smallProc[refIdx];
+            var (rgbI, alpI) = smallProc[i];
+            var (rgbR, alpR) = smallProc[refIdx];
             for (int px = 0; px < lw * lh; px += 3)
             {
                 if (alpI[px] < 0.99 || alpR[px] < 0.99) continue;
-                double mi = Max3(lumI, px), mr = Max3(lumR, px);
+                double mi = Max3(rgbI, px), mr = Max3(rgbR, px);
                 if (mi < 0.03 || mi > 0.8 || mr < 0.03 || mr > 0.8) continue;
-                double iy = Lum(lumI, px), ry = Lum(lumR, px);
+                double iy = Lum(rgbI, px), ry = Lum(rgbR, px);
                 if (iy > 1e-4 && ry > 1e-4) r.Add(iy / ry);
             }
             if (r.Count > 500)
@@ -188,18 +188,18 @@ public static class HdrMerge
             {
                 progress?.Report("De-ghosting");
                 // Reference luminance, lightly blurred
-                float[] flatBase = Blur(LumPlane(smallProc[refIdx].lum, lw * lh, 1), lw, lh, 1);
+                float[] flatBase = Blur(LumPlane(smallProc[refIdx].rgb, lw * lh, 1), lw, lh, 1);
                 for (int i = 0; i < n; i++)
                 {
                     if (i == refIdx) continue;
                     float[] covered = new float[lw * lh];
-                    var (lumI, alpI) = smallProc[i];
-                    var (lumR, alpR) = smallProc[refIdx];
-                    float[] movedBase = Blur(LumPlane(lumI, lw * lh, 1 / exposure[i]), lw, lh, 1);
+                    var (rgbI, alpI) = smallProc[i];
+                    var (rgbR, alpR) = smallProc[refIdx];
+                    float[] movedBase = Blur(LumPlane(rgbI, lw * lh, 1 / exposure[i]), lw, lh, 1);
                     double bright = 0.004 * Math.Max(1, (1 / exposure[i]) / 4);
                     for (int px = 0; px < lw * lh; px++)
                     {
-                        double mi = Max3(lumI, px), mr = Max3(lumR, px);
+                        double mi = Max3(rgbI, px), mr = Max3(rgbR, px);
                         if (alpI[px] < 0.5 || mi > 0.9 || mr > 0.9) continue;
                         double floorED = Math.Max(0.004, bright);
                         double flatness = Math.Abs(Math.Log2((movedBase[px] + floorED) / (flatBase[px] + floorED)));

@@ -2,7 +2,7 @@ using OpenCvSharp;
 
 namespace SydeVel.Core.Merge;
 
-/// <summary>Options for HdrMergeService.</summary>
+/// <summary>Options for HdrMerge.</summary>
 public sealed class HdrMergeOptions
 {
     /// <summary>Whether frames are aligned automatically before merging.</summary>

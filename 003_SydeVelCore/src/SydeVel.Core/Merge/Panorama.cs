@@ -29,7 +29,7 @@ public static class Panorama
                 Exposure = MergeUtil.Exposure(raws[i].Metadata), Metadata = raws[i].Metadata, Source = raws[i],
                 Name = Path.GetFileName(raws[i].Path) });
         }
-        var (pw, phh, pix, log, refIdx) = StitchFrames(frames, o, progress);
+        var (pw, ph, pix, log, refIdx) = StitchFrames(frames, o, progress);
         var refRaw = frames[refIdx].Source;
         var md = refRaw.Metadata;
         var meta = new RawMetadata { Make = md.Make, Model = md.Model, Lens = md.Lens, LensMake = md.LensMake,
@@ -38,7 +38,7 @@ public static class Panorama
             Description = $"Panorama of {frames.Count} frames" };
         var src = new RawImage
         {
-            Path = refRaw.Path, Width = pw, Height = phh, IsBayer = false, RgbaHalf = pix, IsHdr = true,
+            Path = refRaw.Path, Width = pw, Height = ph, IsBayer = false, RgbaHalf = pix, IsHdr = true,
             LensCorrected = true, Black = new float[4], White = 1f, CameraMultipliers = refRaw.CameraMultipliers,
             DaylightMultipliers = refRaw.DaylightMultipliers, RgbCam = refRaw.RgbCam, XyzToCam = refRaw.XyzToCam,
             Metadata = meta
@@ -473,9 +473,8 @@ public static class Panorama
         }
         // build an orthonormal frame: rows right, up target, forward
         var f = Norm(target);
-        var rv = forward;
-        double fu = Dot(rv, f);
-        var u2 = Norm(new Vec3(rv.X - f.X * fu, rv.Y - f.Y * fu, rv.Z - f.Z * fu));
+        double fu = Dot(forward, f);
+        var u2 = Norm(new Vec3(forward.X - f.X * fu, forward.Y - f.Y * fu, forward.Z - f.Z * fu));
         var rt = Norm(Cross(f, u2));
         return new Mat3(rt.X, rt.Y, rt.Z, f.X, f.Y, f.Z, u2.X, u2.Y, u2.Z);
     }

@@ -328,9 +328,9 @@ public static class RawDecoder
             long bestScore = -1;
             for (int i = 0; i < Math.Min(thumbs.ThumbCount, thumbs.ThumbList?.Length ?? 0); i++)
             {
-                var menu = thumbs.ThumbList![i];
-                long score = (long)menu.Width * menu.Height;
-                if (menu.Format.ToString().Contains("Jpeg", StringComparison.OrdinalIgnoreCase))
+                var item = thumbs.ThumbList![i];
+                long score = (long)item.Width * item.Height;
+                if (item.Format.ToString().Contains("Jpeg", StringComparison.OrdinalIgnoreCase))
                 {
                     score = score * 4 / 3;
                 }
@@ -390,7 +390,7 @@ public sealed class RawMetadata
 
     public string ShutterText => Shutter <= 0 ? "" : Shutter >= 0.3
         ? $"{Shutter:0.#}s"
-        : $"1/{Math.Round((double)(1f / Shutter))}s";
+        : $"1/{Math.Round(1f / Shutter)}s";
 
     public string ApertureText => Aperture <= 0 ? "" : $"f/{Aperture:0.#}";
 

@@ -25,7 +25,7 @@ public sealed class UserPreset
 /// <summary>
 /// Reads and writes user presets as individual JSON files under a root folder, so each
 /// preset is a portable, shareable file:
-/// <code>%APPDATA%\APRawConverter\Presets\&lt;Name&gt;.json</code>
+/// <code>%APPDATA%\SydeVelConverter\Presets\&lt;Name&gt;.json</code>
 /// </summary>
 public sealed class PresetStore
 {

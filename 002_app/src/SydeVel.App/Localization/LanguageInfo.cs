@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace SydeVel.App.Localization;
 
 public sealed record LanguageInfo(string Code, string Name);

@@ -11,8 +11,8 @@ using SydeVel.App.Localization;
 namespace SydeVel.App.Controls;
 
 /// <summary>
-/// Значение слайдера, которое можно вписать с клавиатуры: по щелчку текст
-/// сменяется полем ввода в той же ячейке.
+/// A slider value that can be typed from the keyboard: a click turns the text
+/// into an input box in the same cell.
 /// </summary>
 public sealed class NumberEditor : Grid
 {
@@ -41,7 +41,7 @@ public sealed class NumberEditor : Grid
     public static readonly DependencyProperty SuffixProperty = DependencyProperty.Register(
         nameof(Suffix), typeof(string), typeof(NumberEditor), new PropertyMetadata("", (d, _) => ((NumberEditor)d).UpdateText()));
 
-    /// <summary>Обработчик, применяющий значение; без него значение пишется в Value.</summary>
+    /// <summary>Handler that applies the value; without it the value is written to Value.</summary>
     public Action<double>? Apply { get; set; }
 
     public double Value { get => (double)GetValue(ValueProperty); set => SetValue(ValueProperty, value); }
@@ -57,7 +57,7 @@ public sealed class NumberEditor : Grid
     static readonly Brush BoxBackground = Frozen(new SolidColorBrush(Color.FromRgb(0x17, 0x18, 0x1B)));
     static readonly Brush BoxBorder = Frozen(new SolidColorBrush(Color.FromRgb(0x4F, 0xA3, 0xFF)));
 
-    // Шаблон TextBox без стандартной обвязки: фон и рамка на Border со скруглением.
+    // TextBox template without the standard chrome: background and border on a rounded Border.
     static readonly ControlTemplate BoxTemplate = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
         "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"\r\n" +
         "                 xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" TargetType=\"TextBox\">\r\n" +
@@ -84,7 +84,7 @@ public sealed class NumberEditor : Grid
         HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center,
     };
-    // Поле ввода: тёмный фон, синяя обводка; скрыто, пока не идёт правка.
+    // Input box: dark background, blue outline; hidden while no edit is in progress.
     readonly TextBox _box = new()
     {
         Width = 64,
@@ -123,7 +123,7 @@ public sealed class NumberEditor : Grid
         {
             if (!TypingEnabled) { return; }
             BeginEdit();
-            e.Handled = true;   // щелчок дальше не уходит
+            e.Handled = true;   // the click goes no further
         };
         _box.PreviewKeyDown += OnBoxKey;
         _box.LostKeyboardFocus += (_, _) => Finish(apply: true, refocus: false);
@@ -132,7 +132,7 @@ public sealed class NumberEditor : Grid
 
     public void BeginEdit()
     {
-        // Недоступный или невидимый редактор не открываем
+        // A disabled or invisible editor is not opened
         if (_editing || !IsEnabled || !IsVisible) { return; }
         _editing = true;
         _box.Text = Format(Value, false);
@@ -141,7 +141,7 @@ public sealed class NumberEditor : Grid
         _box.UpdateLayout();
         Keyboard.Focus(_box);
         _box.SelectAll();
-        // фокус мог уйти во время раскладки — возвращаем его после обработки ввода
+        // focus may have left during layout: give it back once input is processed
         Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
         {
             if (_editing && !_box.IsKeyboardFocusWithin)
@@ -194,7 +194,7 @@ public sealed class NumberEditor : Grid
                 NumberEditor? next = Neighbour(back);
                 next?.BeginEdit();
                 Finish(apply: true, refocus: next == null);
-                e.Handled = true;   // фокус уже дал сосед, стандартный Tab не нужен
+                e.Handled = true;   // the neighbour already took focus, the standard Tab is not needed
                 break;
             }
         }
@@ -225,12 +225,12 @@ public sealed class NumberEditor : Grid
     void Commit(double v)
     {
         v = Math.Round(Math.Clamp(v, Minimum, Maximum), Math.Clamp(Decimals, 0, 15));
-        if (v == 0) { v = 0; }   // -0 не нужен
-        if (Math.Abs(v - Value) < 1e-12) { return; }   // без эха команды на том же месте
+        if (v == 0) { v = 0; }   // no -0
+        if (Math.Abs(v - Value) < 1e-12) { return; }   // no echo of the command for the same value
         if (Apply != null) { Apply(v); } else { Value = v; }
     }
 
-    /// <summary>Соседний NumberEditor в пределах ближайшего ScrollViewer или окна, по кругу.</summary>
+    /// <summary>The neighbouring NumberEditor within the nearest ScrollViewer or window, wrapping around.</summary>
     NumberEditor? Neighbour(bool back)
     {
         DependencyObject root = this;

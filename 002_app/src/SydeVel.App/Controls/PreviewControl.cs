@@ -89,7 +89,7 @@ public sealed class PreviewControl : FrameworkElement
     {
         _vm = vm;
         vm.RenderRequested += RequestRender;
-        vm.ZoomCommand += cmd =>
+        vm.ZoomRequested += cmd =>
         {
             if (cmd == "fit") ZoomFit();
             else if (double.TryParse(cmd, System.Globalization.NumberStyles.Float,
@@ -423,9 +423,9 @@ public sealed class PreviewControl : FrameworkElement
         var c = _vm!.Settings.Geometry.Crop;
         var f0 = TToScreen(0, 0);
         var f1 = TToScreen(fw, fh);
-        var frame = TToScreen(c.X * fw, c.Y * fh);
+        var start = TToScreen(c.X * fw, c.Y * fh);
         var end = TToScreen((c.X + c.Width) * fw, (c.Y + c.Height) * fh);
-        var inner = new Rect(frame, end);
+        var inner = new Rect(start, end);
         var outer = new Rect(f0, f1);
         var mask = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(outer), new RectangleGeometry(inner));
         dc.DrawGeometry(Shade, null, mask);
@@ -461,7 +461,6 @@ public sealed class PreviewControl : FrameworkElement
     public void ZoomTo(double z, System.Windows.Point? anchor)
     {
         if (Region == null) return;
-        var cur = View();
         var pt = anchor ?? new System.Windows.Point(ActualWidth / 2, ActualHeight / 2);
         var t = ScreenToT(pt);  // アンカー位置の画像座標は保つ
         z = Math.Clamp(z, 0.02, 16);

@@ -67,9 +67,9 @@ public sealed class PreviewService : IDisposable
     public Task<T> InvokeAsync<T>(Func<RenderPipeline, T> func)
     {
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _work.Enqueue(_ =>
+        _work.Enqueue(pipeline =>
         {
-            try { tcs.SetResult(func(_)); }
+            try { tcs.SetResult(func(pipeline)); }
             catch (Exception ex) { tcs.SetException(ex); }
         });
         _signal.Set();

@@ -36,26 +36,26 @@ public sealed class ThumbnailService : IDisposable
     {
         foreach (var item in _queue.GetConsumingEnumerable())
         {
-            EmbeddedPreview? prev;
+            EmbeddedPreview? preview;
             BitmapSource? thumb;
             try
             {
-                prev = RawDecoder.ExtractPreview(item.Path);
-                if (prev is null) continue;
-                thumb = ImageUtil.DecodePreview(prev, ThumbSize);
+                preview = RawDecoder.ExtractPreview(item.Path);
+                if (preview is null) continue;
+                thumb = ImageUtil.DecodePreview(preview, ThumbSize);
                 _dispatcher.BeginInvoke(() =>
                 {
                     if (item.SensorWidth == 0)
                     {
-                        item.SensorWidth = prev.SensorWidth;
-                        item.SensorHeight = prev.SensorHeight;
-                        item.SensorFlip = prev.Flip;
+                        item.SensorWidth = preview.SensorWidth;
+                        item.SensorHeight = preview.SensorHeight;
+                        item.SensorFlip = preview.Flip;
                     }
                     if (item.RenderedThumbnail is null)
                         item.Thumbnail = thumb;
                     // Kept as the fallback so the cull strip can show unrendered changes.
                     item.EmbeddedThumbnail = thumb;
-                    if (prev.Metadata is not null) item.Metadata = prev.Metadata;
+                    if (preview.Metadata is not null) item.Metadata = preview.Metadata;
                 });
             }
             catch { /* unreadable preview → no thumbnail */ }

@@ -76,10 +76,10 @@ public sealed partial class MainViewModel : ObservableObject
     public ICollectionView PhotosView { get; }
     public event Action? RenderRequested;
 
-    public event Action<string>? ZoomCommand;
+    public event Action<string>? ZoomRequested;
 
     /// <summary>Asks the preview to zoom: "fit" or a factor ("1" = 100 %).</summary>
-    public void RequestZoom(string zoom) => ZoomCommand?.Invoke(zoom);
+    public void RequestZoom(string zoom) => ZoomRequested?.Invoke(zoom);
 
     public IReadOnlyList<LanguageInfo> Languages { get; }
     public System.Array WhiteBalanceModes { get; } = Enum.GetValues<WhiteBalanceMode>();
@@ -897,7 +897,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         item ??= Current;
         if (item is null || item.SensorWidth <= 0) return null;
-        var o = GeometryModel.TotalOrientation(item.SensorFlip, item.Settings.Geometry).Item1;
+        var o = GeometryModel.TotalOrientation(item.SensorFlip, item.Settings.Geometry).QuarterTurns;
         return o % 2 == 1 ? (item.SensorHeight, item.SensorWidth) : (item.SensorWidth, item.SensorHeight);
     }
 

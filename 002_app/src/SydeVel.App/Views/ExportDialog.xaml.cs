@@ -80,7 +80,7 @@ public partial class ExportDialog : Window
         ColorSpace = Spaces[Math.Max(0, SpaceCombo.SelectedIndex)],
         Resize = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)],
         ResizeValue = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Megapixels
-            ? 0 : (int.TryParse(ResizeValueBox.Text, out int apr) ? apr : 2048),
+            ? 0 : (int.TryParse(ResizeValueBox.Text, out int size) ? size : 2048),
         ResizeWidth = Resizes[Math.Max(0, ResizeCombo.SelectedIndex)] == ExportResizeMode.Fit
             ? (int.TryParse(ResizeValueBox.Text, out int rw) ? rw : 1080) : 0,
         ResizeHeight = int.TryParse(ResizeHeightBox.Text, out int rh) ? rh : 1350,

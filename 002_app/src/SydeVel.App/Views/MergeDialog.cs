@@ -142,7 +142,7 @@ public sealed class MergeDialog : Window
     {
         string output = _output.Text.Trim();
         if (output.Length == 0) return;
-        if (!output.EndsWith(".aphdr", StringComparison.OrdinalIgnoreCase)) output += ".aphdr";
+        if (!output.EndsWith(LinearImageFile.Extension, StringComparison.OrdinalIgnoreCase)) output += LinearImageFile.Extension;
         try { output = System.IO.Path.GetFullPath(output); }
         catch { _progress.Text = Loc.T("Merge.BadPath"); return; }
         string? folder = System.IO.Path.GetDirectoryName(output);

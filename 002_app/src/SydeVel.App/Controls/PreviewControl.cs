@@ -13,10 +13,10 @@ using SydeVel.App.ViewModels;
 namespace SydeVel.App.Controls;
 
 /// <summary>
-/// 自作プレビュー：RAW切り出し→レンズ補正→露出/色→トーン→効果→表示カーブ(256LUT)→ダウン
-/// →ヒストグラム。ビュー＝RAW正規化座標の矩形。変化は非同期要求（合体）で再計算し、
-/// 完了フレームを受け取ったら再描画する（UIは絶対に待たせない）。
-/// クロップの無効部分は半透明でマスク表示。
+/// Own preview: RAW cut-out → lens correction → exposure/colour → tone → effects → display curve (256 LUT) → downscale
+/// → histogram. The view is a rectangle in normalised RAW coordinates. Changes are recomputed through asynchronous
+/// (coalesced) requests, and the control redraws when a finished frame arrives (the UI never waits).
+/// The area outside the crop is masked semi-transparently.
 /// </summary>
 public sealed class PreviewControl : FrameworkElement
 {
@@ -108,13 +108,13 @@ public sealed class PreviewControl : FrameworkElement
     private double ViewW => ActualWidth * Dpi;
     private double ViewH => ActualHeight * Dpi;
 
-    // ---------- 座標（クロップ中は回転のみのフレーム＝軸平行な黒枠） ----------
+    // ---------- Coordinates (while cropping, the rotation-only frame = axis-aligned black border) ----------
 
-    /// <summary>現在タブでのフレーム寸法。</summary>
+    /// <summary>Frame size in the current tab.</summary>
     private (double w, double h)? Frame =>
         _vm?.FrameSize() is (var w, var h) ? (w, h) : null;
 
-    /// <summary>現在のビュー矩形（正規化座標）。</summary>
+    /// <summary>Current view rectangle (normalised coordinates).</summary>
     private (double x, double y, double w, double h)? Region
     {
         get
@@ -126,7 +126,7 @@ public sealed class PreviewControl : FrameworkElement
         }
     }
 
-    /// <summary>実効ズーム（物理px/正規化）と中心。</summary>
+    /// <summary>Effective zoom (physical px per normalised unit) and centre.</summary>
     private (double z, double cx, double cy) View()
     {
         if (Region is not (var rx, var ry, var rw, var rh)) return (1, 0, 0);
@@ -154,7 +154,7 @@ public sealed class PreviewControl : FrameworkElement
         return ((p.X * dpi - ViewW / 2) / v.z + v.cx, (p.Y * dpi - ViewH / 2) / v.z + v.cy);
     }
 
-    // ---------- レンダ要求（合体・非同期） ----------
+    // ---------- Render requests (coalesced, asynchronous) ----------
 
     public void RequestRender()
     {
@@ -176,7 +176,7 @@ public sealed class PreviewControl : FrameworkElement
         if (ow > maxOut || oh > maxOut) { ow = Math.Min(ow, maxOut); oh = Math.Min(oh, maxOut); }
 
         var settings = _vm!.Settings.Clone();
-        // Before&After: ジオメトリとレンズの設定だけを残し、それ以外の編集を外した姿を表示する
+        // Before&After: show the image with only the geometry and lens settings kept and every other edit removed
         if (_vm.BeforeAfter) settings = new EditSettings { Geometry = settings.Geometry.Clone(), Lens = settings.Lens.Clone() };
 
         var view = new PreviewView
@@ -195,7 +195,7 @@ public sealed class PreviewControl : FrameworkElement
         InvalidateVisual();
     }
 
-    /// <summary>まだ寸法の分からない画像はフレーム寸法を先に取る。</summary>
+    /// <summary>For an image whose size is not known yet, take the frame size first.</summary>
     private async Task EnsureFrameSizeAsync(PhotoItem item)
     {
         try
@@ -207,11 +207,11 @@ public sealed class PreviewControl : FrameworkElement
         catch (Exception ex) { _vm!.StatusText = Loc.F("Status.RenderFailed", item.FileName, ex.Message); }
     }
 
-    /// <summary>完了フレームをビットマップに書き込み、再描画する。</summary>
+    /// <summary>Writes a finished frame into the bitmap and redraws.</summary>
     private void OnFrame(PreviewFrame f)
     {
         if (_vm?.Current == null || f.Request.Path != _vm.Current.Path) return;
-        if (f.Request.Id < _frameId) return;  // 遅く届いた古いフレームは捨てる
+        if (f.Request.Id < _frameId) return;  // drop old frames that arrive late
         _frameId = f.Request.Id;
         var im = f.Image;
         if (_bmp == null || _bmp.PixelWidth != im.Width || _bmp.PixelHeight != im.Height)
@@ -236,12 +236,12 @@ public sealed class PreviewControl : FrameworkElement
         var item = _vm?.Current;
         if (item != null)
         {
-            // 大プレビュー（なければサムネイル）を即座に代用表示
+            // show the large preview (or else the thumbnail) at once as a stand-in
             _instant = item.LargePreview ?? item.Thumbnail;
             _instantPath = item.Path;
             if (item.LargePreview == null)
             {
-                // 埋め込みプレビューを抜き出して 2560px でデコードする
+                // extract the embedded preview and decode it at 2560 px
                 string path = item.Path;
                 Task.Run(() => RawDecoder.ExtractPreview(path) is { } p ? ImageUtil.DecodePreview(p, 2560) : null)
                     .ContinueWith(t =>
@@ -257,7 +257,7 @@ public sealed class PreviewControl : FrameworkElement
         InvalidateVisual();
     }
 
-    // ---------- 描画 ----------
+    // ---------- Drawing ----------
 
     protected override void OnRender(DrawingContext dc)
     {
@@ -270,14 +270,14 @@ public sealed class PreviewControl : FrameworkElement
             return;
         }
 
-        // メイン画像
+        // main image
         if (_bmp != null && _frameView != null && _framePath == _vm.Current.Path && Region != null)
         {
             var v = _frameView;
             var a = TToScreen(v.X, v.Y);
             var b = TToScreen(v.X + v.Width, v.Y + v.Height);
             var r = new Rect(a, b);
-            // 等倍（画素数が画面物理pxと一致）なら四隅をピクセル境界に揃え nearest でピクセル厳密表示
+            // at 1:1 (pixel count matches the screen's physical px) snap the corners to pixel boundaries and draw pixel-exact with nearest
             bool exact = Math.Abs(r.Width * Dpi - _bmp.PixelWidth) < 0.5 && Math.Abs(r.Height * Dpi - _bmp.PixelHeight) < 0.5;
             if (exact)
             {
@@ -290,23 +290,23 @@ public sealed class PreviewControl : FrameworkElement
         }
         else if (_instant != null && _instantPath == _vm!.Current.Path)
         {
-            // 大プレビューを代用
+            // large preview as a stand-in
             double iw = _instant.PixelWidth, ih = _instant.PixelHeight;
             double s = Math.Min(ActualWidth / iw, ActualHeight / ih) * 0.985;
             var r = new Rect((ActualWidth - iw * s) / 2, (ActualHeight - ih * s) / 2, iw * s, ih * s);
             dc.DrawImage(_instant, r);
         }
 
-        // クロップフレーム＋マスク
+        // crop frame + mask
         if (_vm.CropMode && Frame is (var fw, var fh)) DrawCropOverlay(dc, fw, fh);
 
         if (_drag == Drag.Straighten) dc.DrawLine(LinePen, _dragStart, _lineEnd);
         if (_vm.SpotTool) DrawSpots(dc);
     }
 
-    // ---------- スポット除去 ----------
+    // ---------- Spot removal ----------
 
-    /// <summary>スポット操作用のジオメトリ（センサー座標⇔画像座標）。設定が同じならキャッシュを返す。</summary>
+    /// <summary>Geometry for spot editing (sensor coordinates ⇔ image coordinates). Returns the cached one while the settings are the same.</summary>
     private GeometryModel? SpotGeometry()
     {
         var item = _vm?.Current;
@@ -366,7 +366,7 @@ public sealed class PreviewControl : FrameworkElement
             bool sel = i == _vm.SelectedSpotIndex;
             if (sel)
             {
-                // 選択中は貼り元（白・破線）も表示
+                // when selected, also show the source (white, dashed)
                 var v = src - t;
                 if (v.Length > 2 * r)
                 {
@@ -380,7 +380,7 @@ public sealed class PreviewControl : FrameworkElement
             dc.DrawEllipse(null, SpotShadow, t, r, r);
             dc.DrawEllipse(null, sel ? SelectedSpotPen : sp.Lens ? LensSpotPen : sp.Auto ? AutoSpotPen : SpotPen, t, r, r);
         }
-        if (_drag == Drag.SpotNew)  // ブラシの円とスポット初期サイズのプレビュー
+        if (_drag == Drag.SpotNew)  // brush circle previewing the spot's initial size
         {
             double r = BrushRadiusScreen(g, _dragStart);
             dc.DrawEllipse(null, SpotShadow, _dragStart, r, r);
@@ -399,7 +399,7 @@ public sealed class PreviewControl : FrameworkElement
         }
     }
 
-    /// <summary>クリック位置にあるスポット（選択中のものを優先し、次に後に置いたものを優先）。</summary>
+    /// <summary>The spot at the click position (the selected one first, then the one placed last).</summary>
     private (int index, bool source) HitSpot(GeometryModel g, System.Windows.Point p)
     {
         var spots = _vm!.Settings.Retouch.Spots;
@@ -430,7 +430,7 @@ public sealed class PreviewControl : FrameworkElement
         var mask = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(outer), new RectangleGeometry(inner));
         dc.DrawGeometry(Shade, null, mask);
 
-        // 三分線
+        // rule-of-thirds lines
         for (int i = 1; i < 3; i++)
         {
             double gx = inner.X + inner.Width * i / 3;
@@ -439,7 +439,7 @@ public sealed class PreviewControl : FrameworkElement
             dc.DrawLine(GridPen, new(inner.Left, gy), new(inner.Right, gy));
         }
         dc.DrawRectangle(null, CropPen, inner);
-        // ハンドル（角と辺の中点）
+        // handles (corners and edge midpoints)
         foreach (var (_, pt) in Handles(inner)) dc.DrawRectangle(Brushes.White, null, new Rect(pt.X - 3.5, pt.Y - 3.5, 7, 7));
     }
 
@@ -450,7 +450,7 @@ public sealed class PreviewControl : FrameworkElement
         (Drag.CropT, new(r.Left + r.Width / 2, r.Top)), (Drag.CropB, new(r.Left + r.Width / 2, r.Bottom)),
     ];
 
-    // ---------- ビュー操作 ----------
+    // ---------- View control ----------
 
     public void ZoomFit()
     {
@@ -462,7 +462,7 @@ public sealed class PreviewControl : FrameworkElement
     {
         if (Region == null) return;
         var pt = anchor ?? new System.Windows.Point(ActualWidth / 2, ActualHeight / 2);
-        var t = ScreenToT(pt);  // アンカー位置の画像座標は保つ
+        var t = ScreenToT(pt);  // keep the image coordinate under the anchor
         z = Math.Clamp(z, 0.02, 16);
         _fit = false;
         _zoom = z;
@@ -501,7 +501,7 @@ public sealed class PreviewControl : FrameworkElement
 
         if (e.ClickCount == 2 && !_vm.CropMode && !_vm.WbPicker && !_vm.SpotTool)
         {
-            // ダブルクリック：等倍（100%）⇔フィットの切り替え
+            // double click: toggle between 1:1 (100%) and fit
             var v = View();
             if (_fit || Math.Abs(v.z - 1.0) > 0.01) ZoomTo(1.0, p); else ZoomFit();
             return;
@@ -558,7 +558,7 @@ public sealed class PreviewControl : FrameworkElement
         _dragCx = cx; _dragCy = cy;
         if (_drag == Drag.Pan && _fit)
         {
-            // 判断基準をこの瞬間のビューに固定しておく（次のフレームで基準が動かないように）
+            // pin the reference to the view at this moment (so it does not move with the next frame)
             double z = View().z;
             _zoom = z; _cx = cx; _cy = cy;
         }
@@ -574,7 +574,7 @@ public sealed class PreviewControl : FrameworkElement
         {
             _mouse = p;
             _mouseIn = true;
-            if (_drag == Drag.None || _drag == Drag.SpotNew) InvalidateVisual();  // ブラシの円を追従
+            if (_drag == Drag.None || _drag == Drag.SpotNew) InvalidateVisual();  // the brush circle follows
         }
         if (_drag == Drag.None) return;
         switch (_drag)
@@ -585,7 +585,7 @@ public sealed class PreviewControl : FrameworkElement
                 var g = SpotGeometry();
                 var spots = _vm.Settings.Retouch.Spots;
                 if (g == null || _spotIndex < 0 || _spotIndex >= spots.Count) return;
-                // わずかな震えでスポットが動かないよう、3px 以上動いてから移動する
+                // move only after 3 px or more, so a slight tremor does not move the spot
                 if (!_spotMoved && (p - _dragStart).Length < 3) return;
                 var (sx, sy) = ScreenToSensor(g, p);
                 double dx = sx - _spotStartS.x, dy = sy - _spotStartS.y;
@@ -606,7 +606,7 @@ public sealed class PreviewControl : FrameworkElement
             }
             case Drag.Pan:
             {
-                // フィット中は無視
+                // ignored while fitted
                 if (_fit) return;
                 double dpi = Dpi;
                 _cx = _dragCx - ((p.X - _dragStart.X) * dpi) / _zoom;
@@ -627,7 +627,7 @@ public sealed class PreviewControl : FrameworkElement
     private void DragCrop(System.Windows.Point p)
     {
         if (Frame is not (var fw, var fh)) return;
-        double scale = View().z * fw;  // 画面px→フレーム横幅に対する正規化比（横基準で算出）
+        double scale = View().z * fw;  // screen px → ratio normalised to the frame width (computed on the horizontal)
         double dx = (p.X - _dragStart.X) * Dpi / scale;
         double dy = (p.Y - _dragStart.Y) * Dpi / (View().z * fh);
         var c = _dragCrop;
@@ -649,12 +649,12 @@ public sealed class PreviewControl : FrameworkElement
             case Drag.CropBR: right = Math.Clamp(right + dx, left + min, 1); bottom = Math.Clamp(bottom + dy, top + min, 1); break;
         }
 
-        // アスペクト固定
+        // fixed aspect
         var aspect = MainViewModel.AspectValue(_vm!.Settings.Geometry.CropAspect, fw / fh);
         if (aspect != null && _drag != Drag.CropMove)
         {
             double wPix = (right - left) * fw, hPix = (bottom - top) * fh;
-            // 変えた辺を基準にもう一方を合わせる
+            // fit the other side to the one that was changed
             if (_drag is Drag.CropL or Drag.CropR or Drag.CropTL or Drag.CropTR or Drag.CropBL or Drag.CropBR)
                 hPix = wPix / aspect.Value; else wPix = hPix * aspect.Value;
             double wN = wPix / fw, hN = hPix / fh;
@@ -686,7 +686,7 @@ public sealed class PreviewControl : FrameworkElement
         _dragButton = MouseButton.Middle;
         var view = View();
         var z = view.z; var cx = view.cx; var cy = view.cy;
-        // フィット中はそのときの見た目で固定してから動かす
+        // while fitted, pin the current look first, then move
         if (_fit) { _zoom = z; _cx = cx; _cy = cy; }
         _dragCx = cx; _dragCy = cy;
         _drag = Drag.Pan;
@@ -726,7 +726,7 @@ public sealed class PreviewControl : FrameworkElement
             if (g != null)
             {
                 var (ax, ay) = ScreenToSensor(g, _dragStart);
-                if ((p - _dragStart).Length > 6) // ドラッグ＝離した位置を貼り元にする
+                if ((p - _dragStart).Length > 6) // drag = the release position becomes the source
                 {
                     var (bx, by) = ScreenToSensor(g, p);
                     _vm.AddSpot(ax, ay, bx, by);
@@ -743,7 +743,7 @@ public sealed class PreviewControl : FrameworkElement
             double dx = bx - ax, dy = by - ay;
             if (Math.Sqrt(dx * dx + dy * dy) > 10)
             {
-                // 水平・垂直のうち近い方からの角度（±45°）
+                // angle from the nearer of horizontal and vertical (±45°)
                 double ang = ((Math.Atan2(dy, dx) * 180 / Math.PI % 90) + 90) % 90;
                 if (ang > 45) ang -= 90;
                 _vm.ApplyStraightenLine(ang);
@@ -758,7 +758,7 @@ public sealed class PreviewControl : FrameworkElement
     protected override void OnMouseRightButtonDown(MouseButtonEventArgs e)
     {
         if (_vm == null) return;
-        if (_vm.SpotTool)  // 右クリック＝スポット削除
+        if (_vm.SpotTool)  // right click = delete the spot
         {
             var g = SpotGeometry();
             if (g != null)

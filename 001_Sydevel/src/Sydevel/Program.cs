@@ -81,12 +81,12 @@ internal class Program
             }
             case "heiccheck":
             {
-                var ref_ = Load(args[2]);
-                var refPx = Pixels(ref_);
+                var reference = Load(args[2]);
+                var refPx = Pixels(reference);
                 try
                 {
                     var wic = Load(args[1]);
-                    Console.WriteLine($"WIC:     {wic.PixelWidth}x{wic.PixelHeight}  mean |diff| vs reference {MeanDiff(Pixels(wic), wic.PixelWidth, wic.PixelHeight, ref_, refPx):0.00}");
+                    Console.WriteLine($"WIC:     {wic.PixelWidth}x{wic.PixelHeight}  mean |diff| vs reference {MeanDiff(Pixels(wic), wic.PixelWidth, wic.PixelHeight, reference, refPx):0.00}");
                 }
                 catch (Exception e) { Console.WriteLine("WIC:     FAILED " + e.Message); }
                 try
@@ -99,7 +99,7 @@ internal class Program
                         for (int i = 0; i < px8.Length; i++) px8[i] = px[i * 2 + 1];
                         px = px8;
                     }
-                    Console.WriteLine($"libheif: {m.Width}x{m.Height}  mean |diff| vs reference {MeanDiff(px, (int)m.Width, (int)m.Height, ref_, refPx):0.00}  profiles: {string.Join(",", m.ProfileNames)}");
+                    Console.WriteLine($"libheif: {m.Width}x{m.Height}  mean |diff| vs reference {MeanDiff(px, (int)m.Width, (int)m.Height, reference, refPx):0.00}  profiles: {string.Join(",", m.ProfileNames)}");
                 }
                 catch (Exception e) { Console.WriteLine("libheif: FAILED " + e.Message); }
                 return 0;
@@ -186,14 +186,14 @@ internal class Program
                 var s = Settings(args, args[1]);
                 using var gpu = new GpuContext();
                 using var pipeline = new RenderPipeline(gpu);
-                var (n, h, frame0, geometry) = pipeline.RenderLinearFrame(raw, s, false);
+                var (w, h, frame0, geometry) = pipeline.RenderLinearFrame(raw, s, false);
                 var bright = new List<float>();
-                for (int i = 0; i < n * h; i += 97) bright.Add(Math.Max((float)frame0[i * 4], Math.Max((float)frame0[i * 4 + 1], (float)frame0[i * 4 + 2])));
+                for (int i = 0; i < w * h; i += 97) bright.Add(Math.Max((float)frame0[i * 4], Math.Max((float)frame0[i * 4 + 1], (float)frame0[i * 4 + 2])));
                 bright.Sort();
-                double expGain = 2.0 / Math.Max((double)bright[(int)(bright.Count * 0.98)], 1e-4);
-                var scene = new float[n * h * 3];
-                for (int i = 0; i < n * h; i++) for (int c = 0; c < 3; c++) scene[i * 3 + c] = (float)((float)frame0[i * 4 + c] * expGain);
-                var f0 = new LinearFrame { Width = n, Height = h, Rgba = frame0 };
+                double expGain = 2.0 / Math.Max(bright[(int)(bright.Count * 0.98)], 1e-4);
+                var scene = new float[w * h * 3];
+                for (int i = 0; i < w * h; i++) for (int c = 0; c < 3; c++) scene[i * 3 + c] = (float)((float)frame0[i * 4 + c] * expGain);
+                var f0 = new LinearFrame { Width = w, Height = h, Rgba = frame0 };
                 double[] expEv = [-2, 0, 2];
                 (double, double, double)[] shifts = [(12, -7, 0.35), (0, 0, 0), (-9, 11, -0.4)];
                 var rnd = new Random(5);
@@ -201,13 +201,13 @@ internal class Program
                 for (int fi = 0; fi < 3; fi++)
                 {
                     double theta = shifts[fi].Item3 * Math.PI / 180;
-                    double cx = n / 2.0, cy = h / 2.0;
+                    double cx = w / 2.0, cy = h / 2.0;
                     double qa = Math.Cos(theta), qb = Math.Sin(theta);
                     double[] warp = [qa, -qb, cx - qa * cx + qb * cy + shifts[fi].Item1,
                         qb, qa, cy - qb * cx - qa * cy + shifts[fi].Item2, 0, 0, 1];
-                    var px = (shifts[fi].Item1 == 0 && shifts[fi].Item2 == 0) ? (Half[])frame0.Clone() : MergeUtil.WarpFrame(f0, warp, n, h);
+                    var px = (shifts[fi].Item1 == 0 && shifts[fi].Item2 == 0) ? (Half[])frame0.Clone() : MergeUtil.WarpFrame(f0, warp, w, h);
                     double gain = Math.Pow(2, expEv[fi]);
-                    for (int i = 0; i < n * h; i++) for (int c = 0; c < 3; c++)
+                    for (int i = 0; i < w * h; i++) for (int c = 0; c < 3; c++)
                         {
                             double v = (float)px[i * 4 + c] * expGain * gain;
                             // shot noise proportional to sqrt(signal)
@@ -216,7 +216,7 @@ internal class Program
                         }
                     frames.Add(new LinearFrame
                     {
-                        Width = n,
+                        Width = w,
                         Height = h,
                         Rgba = px,
                         Exposure = gain,
@@ -233,9 +233,9 @@ internal class Program
                 // (Inner 80% only: the warped frames are clamped at their borders.)
                 double[] err = new double[3]; int[] cnt = new int[3];
                 for (int y = h / 10; y < h * 9 / 10; y += 3)
-                    for (int x = n / 10; x < n * 9 / 10; x += 3)
+                    for (int x = w / 10; x < w * 9 / 10; x += 3)
                     {
-                        int i = y * n + x;
+                        int i = y * w + x;
                         float truth = (scene[i * 3] + scene[i * 3 + 1] * 2 + scene[i * 3 + 2]) / 4f;
                         float measured = ((float)merged[i * 4] + (float)merged[i * 4 + 1] * 2 + (float)merged[i * 4 + 2]) / 4f;
                         if (truth < 0.002 || truth > 3.5) continue;
@@ -244,9 +244,9 @@ internal class Program
                         cnt[bin]++;
                     }
                 Console.WriteLine($"mean |log2 error|: shadows {err[0] / Math.Max(cnt[0], 1):0.000} EV ({cnt[0]}), mids {err[1] / Math.Max(cnt[1], 1):0.000} EV ({cnt[1]}), clipped highlights {err[2] / Math.Max(cnt[2], 1):0.000} EV ({cnt[2]})");
-                var meta = new RawImage { Path = args[2] + ".aphdr", Width = n, Height = h, IsBayer = false, RgbaHalf = merged, IsHdr = true, Black = new float[4], White = 1f, CameraMultipliers = raw.CameraMultipliers, DaylightMultipliers = raw.DaylightMultipliers, RgbCam = raw.RgbCam, XyzToCam = raw.XyzToCam, Metadata = raw.Metadata };
+                var meta = new RawImage { Path = args[2] + ".aphdr", Width = w, Height = h, IsBayer = false, RgbaHalf = merged, IsHdr = true, Black = new float[4], White = 1f, CameraMultipliers = raw.CameraMultipliers, DaylightMultipliers = raw.DaylightMultipliers, RgbCam = raw.RgbCam, XyzToCam = raw.XyzToCam, Metadata = raw.Metadata };
                 MergeOutput.Save(pipeline, meta, args[2] + ".aphdr", "hdr", [args[1]], info);
-                var mid = new RawImage { Path = args[2] + "_mid.aphdr", Width = n, Height = h, IsBayer = false, RgbaHalf = frames[1].Rgba, IsHdr = true, Black = new float[4], White = 1f, CameraMultipliers = raw.CameraMultipliers, DaylightMultipliers = raw.DaylightMultipliers, RgbCam = raw.RgbCam, XyzToCam = raw.XyzToCam, Metadata = raw.Metadata };
+                var mid = new RawImage { Path = args[2] + "_mid.aphdr", Width = w, Height = h, IsBayer = false, RgbaHalf = frames[1].Rgba, IsHdr = true, Black = new float[4], White = 1f, CameraMultipliers = raw.CameraMultipliers, DaylightMultipliers = raw.DaylightMultipliers, RgbCam = raw.RgbCam, XyzToCam = raw.XyzToCam, Metadata = raw.Metadata };
                 MergeOutput.Save(pipeline, mid, args[2] + "_mid.aphdr", "frame", [args[1]], "");
                 return 0;
             }
@@ -286,8 +286,7 @@ internal class Program
                 }
 
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                var result = Panorama.StitchFrames(virtuals, new PanoramaOptions(), new Progress<string>(m => Console.WriteLine($"  {m}")));
-                var (pw, ph, panorama, info, _) = result;
+                var (pw, ph, panorama, info, _) = Panorama.StitchFrames(virtuals, new PanoramaOptions(), new Progress<string>(m => Console.WriteLine($"  {m}")));
                 Console.WriteLine(info);
                 Console.WriteLine($"stitched {pw}x{ph} in {sw.Elapsed.TotalSeconds:0.0} s");
                 var meta = new RawImage { Path = args[2] + ".aphdr", Width = pw, Height = ph, IsBayer = false, RgbaHalf = panorama,
@@ -469,33 +468,33 @@ internal class Program
             }
             case "bench":
             {
-                var raw2 = RawDecoder.Decode(args[1]);
+                var raw = RawDecoder.Decode(args[1]);
                 var s = Settings(args, args[1]);
                 using var gpu = new GpuContext();
                 using var pipeline = new RenderPipeline(gpu);
-                var geom = pipeline.CreateGeometry(raw2, s, applyCrop: true);
-                int ow2 = 1600, oh2 = (int)(1600.0 * geom.Height / geom.Width);
-                var fit = new PreviewView { X = 0, Y = 0, Width = geom.Width, Height = geom.Height, OutputWidth = ow2, OutputHeight = oh2 };
+                var geom = pipeline.CreateGeometry(raw, s, applyCrop: true);
+                int ow = 1600, oh = (int)(1600.0 * geom.Height / geom.Width);
+                var fit = new PreviewView { X = 0, Y = 0, Width = geom.Width, Height = geom.Height, OutputWidth = ow, OutputHeight = oh };
                 var crop = new PreviewView { X = geom.Width / 2.0 - 800, Y = geom.Height / 2.0 - 450, Width = 1600, Height = 900, OutputWidth = 1600, OutputHeight = 900 };
-                pipeline.RenderPreview(raw2, s, fit); // warm up
-                pipeline.RenderPreview(raw2, s, crop);
+                pipeline.RenderPreview(raw, s, fit); // warm up
+                pipeline.RenderPreview(raw, s, crop);
                 int k = 0;
                 void Time(string label, Func<EditSettings> mutate, PreviewView v, int n = 10)
                 {
                     // Wall clock per iteration; --profile adds the pipeline's own breakdown.
-                    var sw2 = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = System.Diagnostics.Stopwatch.StartNew();
                     double min = double.MaxValue;
                     for (int i = 0; i < n; i++)
                     {
-                        double t0 = sw2.Elapsed.TotalMilliseconds;
-                        pipeline.RenderPreview(raw2, mutate(), v);
-                        min = Math.Min(min, sw2.Elapsed.TotalMilliseconds - t0);
+                        double t0 = sw.Elapsed.TotalMilliseconds;
+                        pipeline.RenderPreview(raw, mutate(), v);
+                        min = Math.Min(min, sw.Elapsed.TotalMilliseconds - t0);
                     }
-                    Console.WriteLine($"{label,-44} avg {sw2.Elapsed.TotalMilliseconds / n,7:0.0} ms   min {min,7:0.0} ms");
+                    Console.WriteLine($"{label,-44} avg {sw.Elapsed.TotalMilliseconds / n,7:0.0} ms   min {min,7:0.0} ms");
                     if (Has(args, "--profile"))
                     {
                         RenderPipeline.Profile = true;
-                        pipeline.RenderPreview(raw2, mutate(), v);
+                        pipeline.RenderPreview(raw, mutate(), v);
                         Console.WriteLine("      " + pipeline.LastProfile);
                         RenderPipeline.Profile = false;
                     }
@@ -511,7 +510,7 @@ internal class Program
                 Time("1:1: WB change (full res RCD + NR)", D, crop);
                 Time("1:1: NLM luma NR change", E, crop, 5);
                 var swx = System.Diagnostics.Stopwatch.StartNew();
-                _ = pipeline.RenderExport(raw2, s, new ExportRenderOptions());
+                _ = pipeline.RenderExport(raw, s, new ExportRenderOptions());
                 Console.WriteLine($"export full res: {swx.ElapsedMilliseconds} ms");
                 return 0;
             }
@@ -777,7 +776,7 @@ internal class Program
             for (int k = 0; k < e.Length; k++) e[k] = dec[k * 2 + 1];
             dec = e;
         }
-        if ((long)im.Width != w || (long)im.Height != h) return double.NaN;
+        if (im.Width != w || im.Height != h) return double.NaN;
         double sse = 0;
         for (int k = 0; k < dec.Length; k++) { double d = dec[k] - src[k]; sse += d * d; }
         return 10 * Math.Log10(255.0 * 255.0 / (sse / dec.Length));

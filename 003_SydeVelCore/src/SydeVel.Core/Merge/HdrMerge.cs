@@ -129,7 +129,7 @@ public static class HdrMerge
                 {
                     // No usable feature model: ECC alignment, restricted to the overlap region
                     // when it is large enough; failure keeps the frame unaligned.
-                    var ecc = EccTranslation(mg, refGray, coverage > 0.03 ? overlap : null);
+                    var ecc = EccEuclidean(mg, refGray, coverage > 0.03 ? overlap : null);
                     if (ecc != null)
                     {
                         m = MergeUtil.ScaleHomography(ecc, k);
@@ -369,7 +369,7 @@ public static class HdrMerge
     /// restricted to a mask. Returns the moving→reference homography, or null when the
     /// estimate fails.
     /// </summary>
-    static double[]? EccTranslation(Mat moving, Mat reference, Mat? mask)
+    static double[]? EccEuclidean(Mat moving, Mat reference, Mat? mask)
     {
         try
         {

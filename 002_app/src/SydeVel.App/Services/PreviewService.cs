@@ -35,6 +35,7 @@ public sealed class PreviewService : IDisposable
     private readonly ConcurrentQueue<Action<RenderPipeline>> _work = new();
     private PreviewRequest? _pending;
     private volatile bool _stop;
+    private volatile Exception? _failed;
     private long _latestId;
 
     // Decoded-RAW cache: frames of the last few opened images.
@@ -69,11 +70,18 @@ public sealed class PreviewService : IDisposable
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         _work.Enqueue(pipeline =>
         {
-            try { tcs.SetResult(func(pipeline)); }
+            try { tcs.SetResult(func(pipeline ?? throw _failed!)); }
             catch (Exception ex) { tcs.SetException(ex); }
         });
         _signal.Set();
+        if (_failed is not null) FailQueued();
         return tcs.Task;
+    }
+
+    /// <summary>Without a GPU the loop has ended: queued jobs fail with its reason instead of waiting forever.</summary>
+    private void FailQueued()
+    {
+        while (_work.TryDequeue(out var job)) job(null!);
     }
 
     /// <summary>Decoded RAW, cached (LRU). Used by both preview and export.</summary>
@@ -140,6 +148,8 @@ public sealed class PreviewService : IDisposable
         }
         catch (Exception ex)
         {
+            _failed = ex;
+            FailQueued();
             RenderFailed?.Invoke("", ex);
             return;
         }
@@ -147,6 +157,9 @@ public sealed class PreviewService : IDisposable
         try { pipeline = new RenderPipeline(gpu); }
         catch (Exception ex)
         {
+            gpu.Dispose();
+            _failed = ex;
+            FailQueued();
             RenderFailed?.Invoke("", ex);
             return;
         }
@@ -173,7 +186,7 @@ public sealed class PreviewService : IDisposable
                     // Decoding dominates on a cache miss. While waiting, switch to a newer
                     // request for a different image instead of finishing the stale one.
                     if (dtask.Wait(15)) break;
-                    if (_stop) return;
+                    if (_stop) { pipeline.Dispose(); gpu.Dispose(); return; }
                     lock (_gate)
                     {
                         if (_pending is not null && _pending.Path != request.Path)

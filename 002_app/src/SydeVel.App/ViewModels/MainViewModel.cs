@@ -211,7 +211,7 @@ public sealed partial class MainViewModel : ObservableObject
             var index = Photos.IndexOf(value);
             var neighbours = new[] { index + 1, index - 1, index + 2 }
                 .Where(i => i >= 0 && i < Photos.Count)
-                .Select(i => Photos[i].Path);
+                .Select(i => Photos[i].Path).ToList();
             Preview.GetRawAsync(value.Path).ContinueWith(_ => { Preview.Prefetch(neighbours); }, TaskScheduler.Default);
             UpdateLensInfo();
             UpdateWhiteBalanceDisplay();
@@ -552,6 +552,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanRedo))]
     private void Redo()
     {
+        CommitPending();
         var s = Current?.History.Redo();
         if (s is null) return;
         Current!.Settings = s;

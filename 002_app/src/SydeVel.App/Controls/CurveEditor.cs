@@ -150,6 +150,15 @@ public sealed class CurveEditor : FrameworkElement
         RaiseEvent(new RoutedEventArgs(CurveCommittedEvent));
     }
 
+    /// <summary>Capture lost mid-drag (e.g. another window activated): the drag ends here, as no button-up will come.</summary>
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        if (_dragIndex < 0) { return; }
+        _dragIndex = -1;
+        RaiseEvent(new RoutedEventArgs(CurveCommittedEvent));
+    }
+
     protected override void OnMouseRightButtonDown(MouseButtonEventArgs e)
     {
         var pts = Points;

@@ -68,6 +68,13 @@ public class ColorAndToneTests
         Assert.Equal(("Swap", 2), (lut.Title, lut.Size));
         Assert.Equal([1f, 0f, 0f, 1f], lut.Rgba[16..20]); // (r=0, g=0, b=1) -> red: channels swapped
 
+        // A declared input domain: inputs 0..1 are looked up where the file puts them, in 3D and in 1D.
+        var domain = Path.Combine(dir, "domain.cube");
+        File.WriteAllLines(domain, ["LUT_3D_SIZE 2", "DOMAIN_MAX 2 2 2", .. lines.Skip(2).Select(l => string.Join(' ', l.Split(' ').Select(v => int.Parse(v) * 2)))]);
+        Assert.Equal([0f, 0f, 1f, 1f], CubeLut.Load(domain).Rgba[4..8]); // input r=1 is 0.5 of the way to r=2 -> blue 1
+        File.WriteAllLines(domain, ["LUT_1D_SIZE 2", "DOMAIN_MAX 0.5 0.5 0.5", "0 0 0", "1 1 1"]);
+        Assert.Equal(1f, CubeLut.Load(domain).Rgba[16 * 4]); // 33-point lattice: r=0.5 is the domain's end
+
         var bad = Path.Combine(dir, "bad.cube");
         File.WriteAllLines(bad, ["LUT_3D_SIZE 17", "0 0 0", "1 1 1"]);
         Assert.Throws<InvalidDataException>(() => CubeLut.Load(bad));

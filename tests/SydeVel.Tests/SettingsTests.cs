@@ -78,6 +78,10 @@ public class SettingsTests
         central.Save(Path.Combine(dir, "b.dng"), new SidecarData { Rating = 2 });
         Assert.Equal(2, central.Load(Path.Combine(dir, "b.dng"))!.Rating);
         Assert.StartsWith(central.CentralFolder, central.GetPath(Path.Combine(dir, "b.dng")));
+        // Deleting also removes the older sidecar next to the RAW, which Load would fall back to.
+        central.Save(raw, new SidecarData { Rating = 1 });
+        central.Delete(raw);
+        Assert.Null(central.Load(raw));
 
         var presets = new PresetStore(Path.Combine(dir, "presets"));
         presets.Save(new UserPreset { Name = "Warm/Bright", Settings = Edited() });

@@ -71,7 +71,8 @@ public sealed class SidecarStore
 
     public void Delete(string rawPath)
     {
-        var p = GetPath(rawPath);
-        if (File.Exists(p)) File.Delete(p);
+        // Both places Load reads, or an older sidecar next to the RAW would bring the edits back.
+        foreach (var p in new[] { GetPath(rawPath), rawPath + Extension })
+            if (File.Exists(p)) File.Delete(p);
     }
 }

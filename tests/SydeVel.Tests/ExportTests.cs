@@ -134,6 +134,16 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
+    public void ATiffWhoseProfileCannotBeWrittenFails()
+    {
+        // The profile file is held open by another writer: the export reports it rather than leave the profile out.
+        var icc = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SydeVelConverter", "icc")).FullName, "Rec2020-linear.icc");
+        var img = new RenderedImage { Width = W, Height = H, ColorSpace = OutputColorSpace.Rec2020, LinearTransfer = true, Rgba8 = Image(false).Rgba8 };
+        using (new FileStream(icc, FileMode.Create, FileAccess.Write, FileShare.None))
+            Assert.Throws<IOException>(() => ImageExporter.Write(img, Meta, new ExportSettings { Format = ExportFormat.Tiff }, Path.Combine(_dir.FullName, "icc.tif")));
+    }
+
+    [Fact]
     public void WatermarkChangesPixels()
     {
         var s = new ExportSettings { Format = ExportFormat.Png, WatermarkSize = 30, WatermarkOpacity = 100 };

@@ -25,7 +25,7 @@ public static class WicWriter
                 File.WriteAllBytes(path, profile);
             return new System.Windows.Media.ColorContext(new Uri(path));
         }
-        catch { return null; }
+        catch (Exception ex) { throw new IOException("The ICC profile for the export could not be written: " + ex.Message, ex); }
     }
 
     static BitmapSource Source(Processing.RenderedImage img, bool sixteen)

@@ -362,6 +362,7 @@ public sealed class GpuContext : IDisposable
         foreach (var b in _constantBuffers.Values) b.Dispose();
         _constantBuffers.Clear();
         _staging?.Dispose();
+        _eventQuery?.Dispose();
         LinearClamp.Dispose();
         // Clear device state and flush outstanding commands before releasing the device.
         Context.ClearState();

@@ -120,6 +120,14 @@ public sealed class MergeTests : IDisposable
 
         var ex = Assert.Throws<InvalidOperationException>(() => Panorama.StitchFrames([views[0], stray], new PanoramaOptions()));
         Assert.StartsWith("No overlapping frames found", ex.Message);
+
+        // A frame bright above the saturation level leaves no overlap samples to compare: it keeps its level.
+        var bright = new LinearFrame
+        {
+            Width = w, Height = h, FocalPx = f, Name = "bright",
+            Rgba = views[1].Rgba.Select((v, i) => i % 4 == 3 ? v : (Half)(1 + 3 * (float)v)).ToArray(),
+        };
+        Assert.Contains("gains: +0.00EV +0.00EV", Panorama.StitchFrames([views[0], bright], new PanoramaOptions()).log);
     }
 
     [X64Fact]

@@ -576,6 +576,7 @@ public static class Panorama
             for (int i = 0; i < m; i++)
             {
                 A[i, i] += 1e-6;
+                rhs[i] += 1e-6;   // a frame with no usable overlap keeps its own level (gain 1)
                 for (int j = 0; j < m; j++)
                 {
                     if (i == j) continue;

@@ -165,6 +165,21 @@ public sealed class PipelineDevelopTests : PipelineTest<PipelineDevelopTests>
     }
 
     [Fact]
+    public void LocalTone_OfAFileDecodedAgain_ComesFromItsNewPixels()
+    {
+        // A file written anew under the same name (a merge saved again, say): the local bases come from its reduced
+        // source, as in a pipeline that never saw the old one.
+        var s = Plain();
+        s.Tone.Shadows = 60;
+        s.Tone.Dehaze = 40;
+        _pipe.RenderExport(Dng("same", (_, _) => Grey(0.7)), s, new ExportRenderOptions { EightBit = true });
+        var again = _pipe.RenderExport(Dng("same", Chart), s, new ExportRenderOptions { EightBit = true });
+        var other = _pipe.RenderExport(Dng("other", Chart), s, new ExportRenderOptions { EightBit = true });
+        foreach (var x in new[] { 32, 96, 160 })
+            Assert.Equal(Mean(other, x, 32, 1), Mean(again, x, 32, 1), 1.0);
+    }
+
+    [Fact]
     public void HdrHeadroom_PutsTheGainMapInTheHighlightAlphaOnly()
     {
         var raw = Dng("chart", Chart);

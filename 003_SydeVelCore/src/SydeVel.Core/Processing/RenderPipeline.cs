@@ -99,6 +99,7 @@ public sealed class RenderPipeline : IDisposable
         _patternBuf = null;
         _raw = raw;
         _srcKey = null;
+        _lowKey = null;
         _atmosKey = null;
 
         if (raw.IsBayer)

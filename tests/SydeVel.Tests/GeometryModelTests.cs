@@ -136,5 +136,7 @@ public class GeometryModelTests
         var db = LensDatabase.Default;
         Assert.Equal("Nikon D750", db.FindCamera("NIKON CORPORATION", "NIKON D750")?.Model);
         Assert.Equal("Canon EF 24-105mm f/4L IS USM", db.AutoDetect("EF24-105mm f/4L IS USM", null, "", "", 24, 105, 0)?.DisplayName);
+        // Without a lens name the focal range alone is too weak a hint to pick a lens.
+        Assert.Null(db.AutoDetect(null, null, "Canon", "Canon EOS 5D Mark III", 17, 40, 4));
     }
 }

@@ -422,7 +422,7 @@ public sealed class LensDatabase
                 score += 1;
             }
 
-            if (Normalize(lens.Model).Replace(" ", "").Contains(exifNorm.Replace(" ", "")))
+            if (!string.IsNullOrWhiteSpace(exifNorm) && Normalize(lens.Model).Replace(" ", "").Contains(exifNorm.Replace(" ", "")))
             {
                 score += 5;
             }

@@ -402,10 +402,10 @@ public sealed partial class MainViewModel : ObservableObject
         _commitTimer.Stop();
         var item = Current;
         if (item is null) return;
-        var before = item.History.Items.Count;
-        var prevIndex = item.History.Index;
+        // A full history drops its oldest entry as it adds one: the count alone cannot tell a new entry.
+        var top = item.History.Index >= 0 ? item.History.Items[item.History.Index] : null;
         item.History.Push(_pendingLabel, item.Settings);
-        if (item.History.Index == prevIndex && item.History.Items.Count == before) return;   // identical
+        if (item.History.Items[item.History.Index] == top) return;   // identical
         item.IsEdited = !item.Settings.ContentEquals(new EditSettings());
         SaveSidecar(item);
         SyncHistoryList(item);

@@ -77,6 +77,11 @@ public sealed class PipelineLinearTests : PipelineTest<PipelineLinearTests>
         Assert.Equal(1 / 0.6, gains.X, 0.01);
         Assert.Equal(1.0, gains.Y);
         Assert.Equal(1 / 0.8, gains.Z, 0.01);
+
+        // The same file written again under another cast (a merge saved anew, say) is measured anew.
+        var again = _pipe.ComputeAutoWhiteBalance(Dng("cast", 64, 48, (_, _) => (0.24, 0.3, 0.18)));
+        Assert.Equal(1 / 0.8, again.X, 0.01);
+        Assert.Equal(1 / 0.6, again.Z, 0.01);
     }
 
     [Theory]

@@ -184,7 +184,7 @@ public sealed class RenderPipeline : IDisposable
     /// </summary>
     public Vec3 ComputeAutoWhiteBalance(RawImage raw)
     {
-        if (_autoWb.TryGetValue(raw.Path, out var cached))
+        if (_autoWb.TryGetValue(raw.Path + "|" + raw.GetHashCode(), out var cached))
         {
             return cached;
         }
@@ -237,7 +237,7 @@ public sealed class RenderPipeline : IDisposable
             gains = new Vec3(sg / sr, 1.0, sg / sb);
         }
 
-        _autoWb[raw.Path] = gains;
+        _autoWb[raw.Path + "|" + raw.GetHashCode()] = gains;
         return gains;
     }
 

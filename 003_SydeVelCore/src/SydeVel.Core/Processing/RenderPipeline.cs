@@ -184,7 +184,8 @@ public sealed class RenderPipeline : IDisposable
     /// </summary>
     public Vec3 ComputeAutoWhiteBalance(RawImage raw)
     {
-        if (_autoWb.TryGetValue(raw.Path + "|" + raw.GetHashCode(), out var cached))
+        var key = raw.Path + "|" + raw.GetHashCode();
+        if (_autoWb.TryGetValue(key, out var cached))
         {
             return cached;
         }
@@ -237,7 +238,7 @@ public sealed class RenderPipeline : IDisposable
             gains = new Vec3(sg / sr, 1.0, sg / sb);
         }
 
-        _autoWb[raw.Path + "|" + raw.GetHashCode()] = gains;
+        _autoWb[key] = gains;
         return gains;
     }
 
